@@ -1,0 +1,6 @@
+namespace QuameRa.App.ViewModels;
+
+public sealed record SectionSortOption(bool AToZ, string Label)
+{
+    public override string ToString()=>Label;
+}

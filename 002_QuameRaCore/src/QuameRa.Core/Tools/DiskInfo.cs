@@ -1,0 +1,4 @@
+namespace QuameRa.Core.Tools;
+
+/// <summary>One line of the details panel, already words.</summary>
+public sealed record DriveDetailLine(string Name, string Value);

@@ -1,0 +1,3 @@
+namespace QuameRa.Core.Tools;
+
+public sealed record WipeReadBack(long Mismatches);
