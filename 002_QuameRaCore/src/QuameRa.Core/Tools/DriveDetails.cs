@@ -318,6 +318,8 @@ public static partial class DriveDetails
                 Number(row.GetValueOrDefault("MbrType"))));
     }
 
+    private static long? Number(object? value) => DriveHealthCheck.Number(value);
+
     private static bool? Flag(Dictionary<string, object?>? row, string name) =>
         row?.GetValueOrDefault(name) is bool b ? b : null;
 

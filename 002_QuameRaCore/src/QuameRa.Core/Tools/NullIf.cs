@@ -26,6 +26,13 @@ public sealed partial record DriveHealthReport
             ? (ReadErrorsCorrected ?? 0) + (WriteErrorsCorrected ?? 0)
             : null;
     public string? HealthName => DriveHealthCheck.HealthName(HealthStatus);
+
+    /// <summary>Whether the drive reported anything about its health through Windows: a status, a counter or SMART data.</summary>
+    public bool Shared =>
+        HealthStatus is not null || OperationalStatus.Count > 0
+        || UncorrectedErrors is not null || CorrectedErrors is not null || WearPercent is not null
+        || TemperatureC is not null || PowerOnHours is not null || Reallocated is not null
+        || Pending is not null || OfflineUncorrectable is not null || PredictsFailure is not null;
 }
 
 public sealed record DriveCheckResult(

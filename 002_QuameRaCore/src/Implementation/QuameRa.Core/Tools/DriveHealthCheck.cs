@@ -103,7 +103,7 @@ public static class DriveHealthCheck
     }
 
     /// <summary>A value read as a number, or null where it isn't one.</summary>
-    static long? Number(object? value)
+    internal static long? Number(object? value)
     {
         try
         {
