@@ -97,7 +97,7 @@ public static class DocsFolder
         {
             var kind = blocks[i].Kind;
             var text = Regex.Replace(blocks[i].Text, @"^\[([^\]]+)\]", "$1");
-            var isHeading = kind < MarkdownBlockKind.Bullet;
+            var isHeading = kind < MarkdownBlockKind.Paragraph;
             var hasContent = i + 1 < blocks.Count && blocks[i + 1].Kind > kind;
 
             if (isHeading && !hasContent)

@@ -1414,7 +1414,7 @@ public static class CleanCatalog
             Id = id,
             Group = AdvancedGroup,
             Advanced = true,
-            Kind = CleanTargetKind.Task,
+            Kind = CleanTargetKind.Tasks,
             TaskId = id,
             Name = name,
             Description = description,

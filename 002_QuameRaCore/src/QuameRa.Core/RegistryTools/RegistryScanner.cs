@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Runtime.Versioning;
-using QuameRa.Core.Registry;
 using QuameRa.Core.Util;
 using Microsoft.Win32;
 

@@ -186,7 +186,7 @@ public sealed class StartupHistory
     /// </summary>
     public static bool CanRestore(StartupRecord r) => r.IsRemoved && r.Source switch
     {
-        StartupSource.StartupFolder or StartupSource.StartupFolderAllUsers => r.ShortcutCopy is not null,
+        StartupSource.UserStartupFolder or StartupSource.CommonStartupFolder => r.ShortcutCopy is not null,
         StartupSource.ScheduledTask => r.RemovedByQuameRa,
         _ => r.Command.Length > 0,
     };

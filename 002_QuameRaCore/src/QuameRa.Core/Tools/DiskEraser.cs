@@ -1,8 +1,5 @@
 using System.IO;
 using System.Security.Cryptography;
-using QuameRa.Core.Tools.Erase;
-using QuameRa.Core.Tools.Scanners;
-using static QuameRa.Core.Tools.NativeMethods;
 
 namespace QuameRa.Core.Tools;
 

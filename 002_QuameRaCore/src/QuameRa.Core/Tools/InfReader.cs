@@ -34,8 +34,8 @@ public static class InfReader
             Provider: provider,
             Class: devClass,
             ClassGuid: value("ClassGuid").ToLowerInvariant(),
-            Date: driverVer.Length > 1 ? driverVer[1].Trim() : "",
-            Version: driverVer[0].Trim(),
+            Date: driverVer[0].Trim(),
+            Version: driverVer.Length > 1 ? driverVer[1].Trim() : "",
             Description: devices.FirstOrDefault() ?? $"{provider} {devClass}".Trim(),
             Devices: devices);
     }

@@ -21,51 +21,6 @@ public sealed record RenameFile(string Path, long Size, DateTime Modified, DateT
     public string Folder => System.IO.Path.GetDirectoryName(Path) ?? "";
 }
 
-/// <summary>How letters in the resulting name should be re-cased.</summary>
-public enum RenameCase
-{
-    /// <summary>Leave the name's letters exactly as found.</summary>
-    None,
-
-    /// <summary>All lower case.</summary>
-    Lower,
-
-    /// <summary>All upper case.</summary>
-    Upper,
-
-    /// <summary>Capitalise each word, lower-casing the rest.</summary>
-    Title,
-
-    /// <summary>Capitalise the first word only.</summary>
-    Sentence,
-}
-
-/// <summary>What to do with the file extension.</summary>
-public enum RenameExtension
-{
-    /// <summary>Keep the file's existing extension as-is.</summary>
-    Keep,
-
-    /// <summary>Drop the existing extension entirely.</summary>
-    None,
-
-    /// <summary>Replace the existing extension with <see cref="RenameRules.NewExtension"/>.</summary>
-    Custom,
-}
-
-/// <summary>The order sequential numbers are handed out in.</summary>
-public enum RenameOrder
-{
-    /// <summary>By file name, case-insensitively.</summary>
-    Name,
-
-    /// <summary>By date modified, oldest first.</summary>
-    Modified,
-
-    /// <summary>By creation date, oldest first.</summary>
-    Created,
-}
-
 /// <summary>The rules a user sets up before planning a batch rename.</summary>
 public sealed class RenameRules
 {
@@ -91,13 +46,13 @@ public sealed class RenameRules
     public bool UseRegex { get; set; }
 
     /// <summary>Re-case the finished name.</summary>
-    public RenameCase Case { get; set; } = RenameCase.None;
+    public RenameCase Case { get; set; } = RenameCase.Unchanged;
 
     /// <summary>What to do with the file extension.</summary>
-    public RenameExtension Extension { get; set; } = RenameExtension.Keep;
+    public RenameExtension Extension { get; set; } = RenameExtension.Unchanged;
 
     /// <summary>The replacement extension when <see cref="Extension"/> is
-    /// <see cref="RenameExtension.Custom"/>.</summary>
+    /// <see cref="RenameExtension.Change"/>.</summary>
     public string NewExtension { get; set; } = "";
 
     /// <summary>Collapse runs of whitespace and trim ends.</summary>
@@ -114,19 +69,6 @@ public sealed class RenameRules
 
     /// <summary>The order <c>{n}</c> is assigned in.</summary>
     public RenameOrder Order { get; set; } = RenameOrder.Name;
-}
-
-/// <summary>How a planned row resolved.</summary>
-public enum RenameState
-{
-    /// <summary>The name will change; <see cref="RenamePlanItem.NewName"/> is the target.</summary>
-    Renamed,
-
-    /// <summary>The rules produced the same name, in which case there is nothing to do.</summary>
-    Unchanged,
-
-    /// <summary>Refused (see <see cref="RenamePlanItem.Note"/> for why).</summary>
-    Skipped,
 }
 
 /// <summary>One row of a rename plan.</summary>

@@ -1,20 +1,5 @@
 namespace QuameRa.Core.Cleaning;
 
-public enum CleanTargetKind
-{
-    /// <summary>Remove files within maintained locations (logs, caches, recent items).</summary>
-    RemoveFilesOnly,
-
-    /// <summary>Remove and prune empty directories along the way.</summary>
-    RemoveAndPruneEmptyDirectories,
-
-    /// <summary>Keep directories; only remove files.</summary>
-    KeepDirectories,
-
-    /// <summary>Empty a container whose location cannot be deleted by path rules.</summary>
-    EmptyContainer,
-}
-
 /// <summary>A single cleanable item.</summary>
 public sealed class CleanTarget
 {

@@ -4,13 +4,6 @@ using QuameRa.Core.Util;
 
 namespace QuameRa.Core.Cleaning;
 
-public enum ScheduleRepeat
-{
-    Weekly,
-    /// <summary>The Nth day of each month; 0 is the last day.</summary>
-    Monthly,
-}
-
 /// <summary>
 ///     A cleaning the computer runs itself, on a day and at a time, through a Windows task: the items to clean plus a
 ///     repeat and a time.

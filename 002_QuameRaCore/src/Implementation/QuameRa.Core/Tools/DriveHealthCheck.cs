@@ -279,7 +279,7 @@ public static class DriveHealthCheck
         var verdict = bad.Count > 0 ? DriveVerdict.Failing
                     : worn.Count > 0 ? DriveVerdict.Warning
                     : anything ? DriveVerdict.Healthy
-                    : DriveVerdict.Unknown;
+                    : DriveVerdict.NotChecked;
 
         var reasons = bad.Concat(worn).ToList();
         var summary = verdict switch

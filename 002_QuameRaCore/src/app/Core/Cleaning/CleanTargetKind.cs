@@ -10,5 +10,7 @@ public enum CleanTargetKind
     /// <summary>Everything in the Recycle Bin.</summary>
     RecycleBin = 1,
     /// <summary>A Windows scheduled task.</summary>
-    Task = 2,
+    Tasks = 2,
+    /// <summary>A check that only reports what is empty; it frees nothing itself.</summary>
+    Emptiness = 3,
 }

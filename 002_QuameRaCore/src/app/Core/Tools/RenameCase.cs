@@ -6,7 +6,7 @@ namespace QuameRa.Core.Tools;
 public enum RenameCase
 {
     /// <summary>Leave the case as it is.</summary>
-    AsIs = 0,
+    Unchanged = 0,
     /// <summary>lower case.</summary>
     Lower = 1,
     /// <summary>Sentence case.</summary>

@@ -6,9 +6,9 @@ namespace QuameRa.Core.Tools;
 public enum RenameExtension
 {
     /// <summary>Leave the extension as it is.</summary>
-    AsIs = 0,
+    Unchanged = 0,
     /// <summary>Change it to another extension.</summary>
-    ChangeTo = 1,
+    Change = 1,
     /// <summary>Make it lower case.</summary>
     Lower = 2,
     /// <summary>Make it upper case.</summary>

@@ -6,9 +6,9 @@ namespace QuameRa.Core.Tools;
 public enum RenameOrder
 {
     /// <summary>By date created.</summary>
-    DateCreated = 0,
+    Created = 0,
     /// <summary>By date modified.</summary>
-    DateModified = 1,
+    Modified = 1,
     /// <summary>By name.</summary>
     Name = 2,
     /// <summary>By size.</summary>

@@ -11,6 +11,6 @@ public enum RenameState
     Unchanged = 1,
     /// <summary>The new name has a problem.</summary>
     Problem = 2,
-    /// <summary>The file is skipped.</summary>
-    Skipped = 3,
+    /// <summary>The file can't be renamed and keeps its name.</summary>
+    Blocked = 3,
 }
