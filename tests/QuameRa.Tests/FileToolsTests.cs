@@ -102,7 +102,7 @@ public sealed class FileToolsTests : IDisposable
         File.WriteAllText(path, "abd");
         var changed = HashChecker.Check(HashChecker.ComputeFile(path, _ => { }, CancellationToken.None), list, _root);
         Assert.Equal((HashVerdict.Mismatch, list[0]), (changed.Verdict, changed.Entry));
-        Assert.Equal(HashVerdict.Unrecognized, HashChecker.Check(HashChecker.ComputeFile(Write("new.txt", "x"), _ => { }, CancellationToken.None), list, _root).Verdict);
+        Assert.Equal(HashVerdict.NotInList, HashChecker.Check(HashChecker.ComputeFile(Write("new.txt", "x"), _ => { }, CancellationToken.None), list, _root).Verdict);
     }
 
     private RenameFile Listed(string name) =>

@@ -312,7 +312,8 @@ public sealed class MassRenameViewModel : ObservableObject
 
             _existing = existing;
             Rows.Clear();
-            foreach (RenameFile f in files) Rows.Add(new RenameRow(f));
+            foreach (RenameFile f in files) Rows.Add(new RenameRow(f) { Subfolder = Path.GetRelativePath(root, f.Folder) is var sub && sub != "." ? sub : "" });
+            OnPropertyChanged(nameof(ShowSubfolder));
             ReadyCount = 0;
 
             string where = deep ? "and its subfolders" : "";
@@ -411,7 +412,7 @@ public sealed class MassRenameViewModel : ObservableObject
         }
 
         ReadyCount = plan.Count(p => p.State == RenameState.Ready);
-        int blocked = plan.Count(p => p.State == RenameState.Blocked);
+        int blocked = plan.Count(p => p.State == RenameState.Problem);
         Summary = $"{Rows.Count:N0} file(s) loaded. {ReadyCount:N0} will be renamed" +
                   (blocked > 0 ? $", {blocked:N0} can't be (see Status) and will keep their names." : ".");
         CommandManager.InvalidateRequerySuggested();
@@ -444,7 +445,7 @@ public sealed class MassRenameViewModel : ObservableObject
         List<RenameRow> chosen = Rows.Where(r => r.IsChecked && r.State == RenameState.Ready).ToList();
         if (chosen.Count == 0) return;
 
-        int blocked = Rows.Count(r => r.IsChecked && r.State == RenameState.Blocked);
+        int blocked = Rows.Count(r => r.IsChecked && r.State == RenameState.Problem);
         string caution = blocked > 0 ? $" {blocked:N0} with a problem will keep their names." : "";
         if (!Dialogs.Confirm($"Rename {chosen.Count:N0} file(s)?{caution} You can put the names back with Undo Last Rename.",
                 "Rename Files"))

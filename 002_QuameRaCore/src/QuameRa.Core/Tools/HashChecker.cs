@@ -135,7 +135,7 @@ public static partial class HashChecker
         var named = list.OrderByDescending(e => e.Name is not null).FirstOrDefault(Named);
         return named is not null
             ? new HashCheck(HashVerdict.Mismatch, named.Kind, named)
-            : new HashCheck(HashVerdict.Unrecognized, null, null);
+            : new HashCheck(HashVerdict.NotInList, null, null);
     }
 
     /// <summary>

@@ -1,3 +1,4 @@
+using QuameRa.App.Models;
 using QuameRa.App.ViewModels;
 using System.Linq;
 using System.Windows;
