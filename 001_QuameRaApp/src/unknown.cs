@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using QuameRa.App.Modals;
+using QuameRa.Core;
 using QuameRa.Core.RegistryTools;
 using QuameRa.Core.Tools;
 using QuameRa.Core.Util;
@@ -139,7 +139,7 @@ public sealed partial class DriverCleanerViewModel : ObservableObject, ILoadOnFi
               + " normal start. The MSI or portable version from the website can also restart into Safe Mode and finish there.";
     public string SafeModeButton => IsSafeMode ? "Restart Normally" : "Restart in Safe Mode";
 
-    private DriverVendor _vendor = DriverVendor.AmdGraphics;
+    private DriverVendor _vendor = DriverVendor.Amd;
     public DriverVendor Vendor {
         get => _vendor;
         private set {
@@ -268,7 +268,7 @@ public sealed partial class DriverCleanerViewModel : ObservableObject, ILoadOnFi
             if (!_vendorPicked) {
                 var detected = adapters.Select(a => a.Vendor).OfType<DriverVendor>().ToList();
                 if (detected.Count > 0) {
-                    Vendor = detected.FirstOrDefault(v => v != DriverVendor.Audio, detected[0]);
+                    Vendor = detected.FirstOrDefault(v => v != DriverVendor.Realtek, detected[0]);
                 }
             }
             foreach (var choice in Vendors) {

@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.IO;
 using QuameRa.Core.About;
 
 namespace QuameRa.App;
@@ -83,7 +84,7 @@ public static class AppInfo
     public static string Id => IdFor(Channel);
 
     public static string IdFor(QuameRa.Core.About.ReleaseChannel channel) =>
-        channel == QuameRa.Core.About.ReleaseChannel.Latest
+        channel == QuameRa.Core.About.ReleaseChannel.Stable
             ? "QuameRa"
             // Named for its tag ("RC1"), not a generic "RC" — every release candidate now gets its
             // own distinctly-named install folder, scheme and AppUserModelID, instead of only the
@@ -137,8 +138,8 @@ public static class AppInfo
         {
             var install = Integration.Kind switch
             {
-                QuameRa.Core.Util.InstallKind.Msi => "MSI installer",
-                QuameRa.Core.Util.InstallKind.MsStore => "Microsoft Store",
+                QuameRa.Core.Util.InstallKind.Installed => "MSI installer",
+                QuameRa.Core.Util.InstallKind.Store => "Microsoft Store",
                 _ => "portable ZIP"
             };
             return new ReportDetails(

@@ -5,7 +5,6 @@ using System.Windows.Controls.Primitives;
 using QuameRa.App.ViewModels;
 using QuameRa.Core.About;
 using QuameRa.Core.Startup;
-using QuameRa.Core.Storage;
 using QuameRa.Core.Util;
 using QuameRa.App.Views;
 using System.Diagnostics;

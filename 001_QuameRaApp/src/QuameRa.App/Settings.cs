@@ -1,3 +1,4 @@
+using System.IO;
 using QuameRa.Core.Cleaning;
 using QuameRa.Core.Tools;
 using QuameRa.Core.Updates;

@@ -215,7 +215,7 @@ public static class UninstallFlow
         // Files and folders next, to the Recycle Bin.
         var parents = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-        foreach (Leftover c in chosen.Where(c => c.Kind is LeftoverKind.Folder or LeftoverKind.File))
+        foreach (Leftover c in chosen.Where(c => c.Kind is LeftoverKind.Folder or LeftoverKind.Shortcut))
         {
             try
             {

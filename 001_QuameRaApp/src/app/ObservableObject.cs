@@ -4,13 +4,11 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using QuameRa.Core.Cleaning;
-using QuameRa.Core.Settings;
 using QuameRa.Core.Tools;
 using QuameRa.Core.Updates;
 using QuameRa.Core.Util;
 
 namespace QuameRa.App.ViewModels;
-using QuameRa.App.Icons;
 using QuameRa.App.Views;
 
 
@@ -96,7 +94,7 @@ public sealed class OptimizeRow : ObservableObject
     }
 
     public OptimizeDrive Drive { get; }
-    public bool CanOptimize => Drive.Action != OptimizeAction.None;
+    public bool CanOptimize => Drive.Action != OptimizeAction.NotNeeded;
 
     public string Size => ByteSize.Format(Drive.Size);
     public string Used => Drive.Size <= 0 ? "" : $"{100.0 * (Drive.Size - Drive.Free) / Drive.Size:0}%";

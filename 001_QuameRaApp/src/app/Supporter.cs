@@ -26,7 +26,7 @@ public static class Supporter
         SupporterCode.ParseWithdrawnList(AppInfo.ReadResource("withdrawn-codes.txt") ?? "");
 
     public static SupporterLicense? License { get; private set; }
-    public static CodeStatus CodeStatus { get; private set; } = CodeStatus.NotFound;
+    public static CodeStatus CodeStatus { get; private set; } = CodeStatus.Empty;
 
     public static bool IsSupporter => License != null;
     public static string PlanName => IsSupporter ? "Supporter" : "Free";

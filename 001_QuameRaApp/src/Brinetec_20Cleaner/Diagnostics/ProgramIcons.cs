@@ -17,30 +17,18 @@ namespace QuameRa.App;
 /// </summary>
 public static class ProgramIcons
 {
-    private static readonly ConcurrentDictionary<string, ImageSource> Cache = new(StringComparer.OrdinalIgnoreCase);
-
     /// <summary>
     /// Fills in every row's icon off the UI thread. Rows whose icon can't be found keep the one
     /// they already have.
     /// </summary>
-    public static void LoadInto(IReadOnlyList<ProgramItem> items)
-    {
-        var done = System.Windows.Application.Current.Dispatcher;
-        _ = Task.Run(() =>
-        {
-            foreach (var item in items)
-            {
-                var icon = For(item.Program);
-                if (icon is null) continue;
-                done.BeginInvoke(() => item.Icon = icon);
-            }
-        });
-    }
+    public static void LoadInto(IReadOnlyList<ProgramItem> items) =>
+        FileIcons.LoadInto(items, item => For(item.Program), (item, icon) => item.Icon = icon);
 
-    private static ImageSource? For(InstalledProgram p)
+    // The file holding the program's icon, as "path,index", or "" when none is found.
+    private static string For(InstalledProgram p)
     {
-        var (path, index) = Parse(p.DisplayIcon);
-        if (path.Length == 0) (path, index) = Parse(SafeProductIcon(p));
+        var (path, index) = FileIcons.Parse(p.DisplayIcon);
+        if (path.Length == 0) (path, index) = FileIcons.Parse(SafeProductIcon(p));
 
         // No DisplayIcon in the registry (plenty of installers skip it): an EXE named after the
         // program in the folder it was installed to, then in the usual install roots.
@@ -49,9 +37,8 @@ public static class ProgramIcons
             path = GuessFolders(p).Select(f => MainExe(f, p.Name)).FirstOrDefault(e => e.Length > 0) ?? "";
 
         if (path.Length == 0 && !p.IsWindowsInstaller)
-            (path, index) = Parse(CommandLine.CheckablePath(p.UninstallString));
-        if (path.Length == 0) return null;
-        return Cache.GetOrAdd($"{path}|{index}", _ => Extract(path, index));
+            (path, index) = FileIcons.Parse(CommandLine.CheckablePath(p.UninstallString));
+        return path.Length == 0 ? "" : $"{path},{index}";
     }
 
     // The Installer-database call can in principle throw outside its own catch; never let it take
@@ -90,48 +77,5 @@ public static class ProgramIcons
                    ?? "";
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.Security.SecurityException) { return ""; }
-    }
-
-    /// <summary>Splits Uninstall's DisplayIcon value into the file and icon index: "C:\a\b.exe,0".</summary>
-    internal static (string path, int index) Parse(string? displayIcon)
-    {
-        var value = Environment.ExpandEnvironmentVariables(displayIcon ?? "").Trim();
-        var index = 0;
-        var comma = value.LastIndexOf(',');
-        if (comma > 0 && int.TryParse(value[(comma + 1)..].Trim(), out var i))
-        {
-            index = i;
-            value = value[..comma];
-        }
-        value = value.Trim().Trim('"');
-        return Path.IsPathFullyQualified(value) && File.Exists(value) ? (value, index) : ("", 0);
-    }
-
-    [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
-    private static extern uint ExtractIconEx(string file, int index, out IntPtr large, out IntPtr small, uint count);
-
-    [DllImport("user32.dll")]
-    private static extern bool DestroyIcon(IntPtr handle);
-
-    internal static ImageSource? Extract(string path, int index)
-    {
-        var small = IntPtr.Zero;
-        var large = IntPtr.Zero;
-        try
-        {
-            if (ExtractIconEx(path, index, out large, out small, 1) == 0) return null;
-            var handle = large != IntPtr.Zero ? large : small;
-            if (handle == IntPtr.Zero) return null;
-            var source = Imaging.CreateBitmapSourceFromHIcon(handle, Int32Rect.Empty,
-                BitmapSizeOptions.FromWidthAndHeight(32, 32));
-            source.Freeze();
-            return source;
-        }
-        catch (Exception e) when (e is COMException or ArgumentException or ExternalException or IOException) { return null; }
-        finally
-        {
-            if (small != IntPtr.Zero) DestroyIcon(small);
-            if (large != IntPtr.Zero) DestroyIcon(large);
-        }
     }
 }

@@ -153,7 +153,7 @@ public sealed class HashFileRow : ObservableObject
         {
             HashVerdict.Match => "Verified",
             HashVerdict.Mismatch => "Doesn't Match",
-            HashVerdict.Unrecognized => "Not in the List",
+            HashVerdict.NotInList => "Not in the List",
             _ => "Hashed",
         };
         OnPropertyChanged(nameof(Verdict));

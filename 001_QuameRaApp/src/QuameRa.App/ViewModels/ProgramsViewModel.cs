@@ -255,7 +255,7 @@ public sealed class ProgramsViewModel : ObservableObject, ILoadOnFirstVisit
             try
             {
                 string backup = ProgramInventory.RemoveEntry(item.Program);
-                ProgramHistoryStore.Add(ProgramChange.EntryRemoved,
+                ProgramHistoryStore.Add(ProgramChange.DeletedEntry,
                     item.Program, "Removed from the programs list", backup);
                 string line = $"Deleted the entry for '{item.Name}'. Backup saved to {backup}.";
                 ActivityLog.Write("Programs", line);
@@ -450,7 +450,7 @@ public sealed class ProgramsViewModel : ObservableObject, ILoadOnFirstVisit
 
             // Startup entries that point into the program's files or folder are leftovers too.
             IEnumerable<string> folders = before.Concat(found)
-                .Where(f => f.Kind == LeftoverKind.File).Select(f => f.Path)
+                .Where(f => f.Kind == LeftoverKind.Shortcut).Select(f => f.Path)
                 .Append(UninstallFlow.InstallFolder(program))
                 .Where(f => f.Length > 0)
                 .Distinct(StringComparer.OrdinalIgnoreCase);

@@ -261,7 +261,7 @@ public sealed class SearchPlaces : ObservableObject
             double size  = drive.TotalSize;
             double total = size <= 0 ? 0 : (size - drive.TotalFreeSpace) / size;
             string label = string.IsNullOrWhiteSpace(drive.VolumeLabel) ? drive.Name : $"{drive.VolumeLabel} ({drive.Name.TrimEnd('\\')})";
-            yield return new SearchPlace(drive.Name, label, $"{Num.Bytes(drive.AvailableFreeSpace)} free of {Num.Bytes(drive.TotalSize)}", total, true, true);
+            yield return new SearchPlace(drive.Name, label, $"{Core.Util.ByteSize.Format(drive.AvailableFreeSpace)} free of {Core.Util.ByteSize.Format(drive.TotalSize)}", total, true, true);
         }
     }
 

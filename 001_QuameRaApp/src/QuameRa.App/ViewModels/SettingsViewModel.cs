@@ -3,8 +3,6 @@ using System.ComponentModel;
 using System.IO;
 using System.Security;
 using System.Windows.Input;
-using QuameRa.App.Adapters;
-using QuameRa.Core.Appearance;
 using QuameRa.Core.RegistryTools;
 using QuameRa.Core.Updates;
 using QuameRa.Core.Util;

@@ -59,7 +59,7 @@ public sealed class SupporterViewModel : ObservableObject
     {
         CodeStatus status = Supporter.Apply(Code);
         Status = SupporterCode.Describe(status);
-        if (status == CodeStatus.Accepted) Code = "";
+        if (status == CodeStatus.Valid) Code = "";
     }
 
     private void RemoveCode()

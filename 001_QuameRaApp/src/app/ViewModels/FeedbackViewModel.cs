@@ -8,13 +8,13 @@ public sealed class FeedbackViewModel : ObservableObject {
 
     public FeedbackViewModel() {
         SendFeedbackCommand = new RelayCommand(
-            () => { Send(FeedbackKind.General); },
+            () => { Send(FeedbackKind.Feedback); },
             () => IsConfigured);
         ReportBugCommand = new RelayCommand(
             () => { Send(FeedbackKind.Bug); },
             () => IsConfigured);
         RequestFeatureCommand = new RelayCommand(
-            () => { Send(FeedbackKind.Feature); },
+            () => { Send(FeedbackKind.Idea); },
             () => IsConfigured);
         ReportSecurityCommand = new RelayCommand(
             () => { Send(FeedbackKind.Security); },
@@ -33,7 +33,7 @@ public sealed class FeedbackViewModel : ObservableObject {
 
     /// <summary>Tells the user which build they're using, when it's a pre-release.</summary>
     public string BuildNote => AppInfo.Channel switch {
-        ReleaseChannel.Internal => "Internal Test Build",
+        ReleaseChannel.Dev => "Internal Test Build",
         ReleaseChannel.Beta => "You're using QuameRa Beta. Your reports help shape the first full release.",
         _ => "",
     };

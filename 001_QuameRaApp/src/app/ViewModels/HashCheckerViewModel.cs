@@ -6,7 +6,6 @@ using System.Security;
 using System.Windows;
 using System.Windows.Data;
 using System.Windows.Input;
-using QuameRa.Core.Platform;
 using QuameRa.Core.Tools;
 using QuameRa.Core.Util;
 

@@ -1,5 +1,4 @@
 using System.Windows.Controls;
-using QuameRa.App.Helpers;
 using QuameRa.App.ViewModels;
 using QuameRa.Core.Tools;
 

@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using QuameRa.App.Helpers;
 using QuameRa.App.ViewModels;
 
 namespace QuameRa.App.Views;

@@ -1,6 +1,4 @@
-using QuameRa.App.Helpers;
 using QuameRa.App.ViewModels;
-using QuameRa.Core.Natives;
 using QuameRa.Core.Tools;
 using System.Windows.Controls;
 

@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Windows.Controls;
 using System.Windows.Input;
-using QuameRa.App.Helpers;
 using QuameRa.App.ViewModels;
 using QuameRa.Core.Tools;
 

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using QuameRa.App.Helpers;
 using QuameRa.App.ViewModels;
 using QuameRa.Core.Tools;
 

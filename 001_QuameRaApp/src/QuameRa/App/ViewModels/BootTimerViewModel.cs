@@ -1,7 +1,7 @@
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Windows;
 using System.Windows.Input;
-using QuameRa.App.Services;
 using QuameRa.Core.Startup;
 using QuameRa.Core.Tools;
 using QuameRa.Core.Util;
@@ -215,7 +215,7 @@ public sealed class BootTimerViewModel : ObservableObject, ILoadOnFirstVisit
         var rows = items.Values.Where(i => i.Kind == "Startup Program" || i.Impact >= BootImpact.Medium).ToList();
 
         foreach (var (path, entry) in startup)
-            if (!items.ContainsKey(path)) rows.Add(new() { Name = entry.Name, Kind = "Startup Program", Path = path, StartupName = entry.Name, Impact = BootImpact.NotSignificant });
+            if (!items.ContainsKey(path)) rows.Add(new() { Name = entry.Name, Kind = "Startup Program", Path = path, StartupName = entry.Name, Impact = BootImpact.None });
 
         return CoreBoot.Rank(rows);
     }

@@ -167,7 +167,7 @@ public static class StartupHistoryStore
         {
             Name = t.Name,
             Command = t.Arguments.Length > 0 ? $"{program} {t.Arguments}" : program,
-            Source = StartupSource.Task,
+            Source = StartupSource.ScheduledTask,
             TaskPath = t.TaskPath,
             Enabled = t.Enabled,
         };
@@ -193,7 +193,7 @@ public static class StartupHistoryStore
     {
         Try(() =>
         {
-            var returned = Current.Observe(tasks.Where(IsStartupTask).Select(ItemOf).ToList(), DateTime.Now, _ => null, followUpPass: true);
+            var returned = Current.Observe(tasks.Where(IsStartupTask).Select(ItemOf).ToList(), DateTime.Now, _ => null, tasks: true);
             ExplainReturns(returned);
         });
     }
@@ -208,7 +208,7 @@ public static class StartupHistoryStore
     /// <summary>A removed task was put back: marks its latest removed record as restored.</summary>
     public static void TaskRestored(string taskPath) => Try(() =>
     {
-        var key = StartupRecord.KeyOf(StartupSource.Task, taskPath);
+        var key = StartupRecord.KeyOf(StartupSource.ScheduledTask, taskPath);
         var record = Current.Records.LastOrDefault(r => r.Key == key && r.IsRemoved);
         if (record != null)
             Current.MarkRestored(record);
@@ -218,7 +218,7 @@ public static class StartupHistoryStore
     /// tab took when it was removed (under <c>Backups\Scheduled Tasks</c>).</summary>
     public static void Restore(StartupRecord r)
     {
-        if (r.Source == StartupSource.Task)
+        if (r.Source == StartupSource.ScheduledTask)
         {
             var backup = ScheduledTaskTools.Backups.List()
                              .Where(b => string.Equals(b.TaskPath, r.FileName ?? r.Name, StringComparison.OrdinalIgnoreCase))

@@ -8,11 +8,11 @@ public enum CleanSort
     /// <summary>The order the targets file lists them.</summary>
     Default = 0,
     /// <summary>By name, `a` to `z`.</summary>
-    AToZ = 1,
+    Name = 1,
     /// <summary>By when each target was last cleaned.</summary>
-    LastCleaned = 2,
+    RecentlyCleaned = 2,
     /// <summary>By how much a target freed last time, largest first.</summary>
-    MostSpaceFreed = 3,
+    MostFreed = 3,
     /// <summary>By how much a target has found to clean, largest first.</summary>
     LargestFound = 4,
 }

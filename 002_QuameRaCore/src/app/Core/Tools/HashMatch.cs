@@ -10,9 +10,9 @@ public enum HashMatch
     /// <summary>The files are identical.</summary>
     Identical = 1,
     /// <summary>The files differ in size.</summary>
-    DifferentSize = 2,
+    UniqueSize = 2,
     /// <summary>The files are the same size but differ in contents.</summary>
-    DifferentContents = 3,
+    Different = 3,
     /// <summary>A file couldn't be read.</summary>
     Unreadable = 4,
 }

@@ -15,4 +15,6 @@ public enum MediaKind
     NvmeSsd,
     /// <summary>A USB flash drive, or a memory card in a reader.</summary>
     FlashDrive,
+    /// <summary>A network share mapped to a drive letter.</summary>
+    Network,
 }

@@ -1,3 +1,4 @@
+using System.IO;
 using QuameRa.Core.Tools;
 using QuameRa.Core.Util;
 
@@ -45,10 +46,10 @@ public sealed partial class WiperViewModel
 
             IntegrityResult integrity = result.Verdict switch
             {
-                DriveVerdict.Good => IntegrityResult.Passed,
-                DriveVerdict.Watch => IntegrityResult.Warning,
-                DriveVerdict.Bad => IntegrityResult.Failed,
-                _ => IntegrityResult.Inconclusive
+                DriveVerdict.Healthy => IntegrityResult.NoProblems,
+                DriveVerdict.Warning => IntegrityResult.ProblemsFound,
+                DriveVerdict.Failing => IntegrityResult.RepairRecommended,
+                _ => IntegrityResult.CouldNotRun
             };
             try
             {
@@ -111,12 +112,12 @@ public sealed partial class WiperViewModel
         finally
         {
             EndWipe(stopped ? "Check Stopped"
-                : verdicts.Contains(DriveVerdict.Bad) ? "Check Finished: Problems Found"
-                : verdicts.Contains(DriveVerdict.Watch) ? "Check Finished: Worth Watching"
+                : verdicts.Contains(DriveVerdict.Failing) ? "Check Finished: Problems Found"
+                : verdicts.Contains(DriveVerdict.Warning) ? "Check Finished: Worth Watching"
                 : "Check Finished",
                 stopped ? GlyphStopped
-                : verdicts.Contains(DriveVerdict.Bad) ? GlyphFailed
-                : verdicts.Contains(DriveVerdict.Watch) ? GlyphWarning
+                : verdicts.Contains(DriveVerdict.Failing) ? GlyphFailed
+                : verdicts.Contains(DriveVerdict.Warning) ? GlyphWarning
                 : GlyphDone);
             IsBusy = false;
         }

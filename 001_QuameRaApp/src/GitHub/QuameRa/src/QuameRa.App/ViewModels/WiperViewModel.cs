@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using System.Windows;
 
 using System.Runtime.CompilerServices;
+using System.IO;
 using System.Collections.ObjectModel;
 using System.Windows.Input;
 using QuameRa.Core.Tools;
@@ -15,7 +16,7 @@ namespace QuameRa.App.ViewModels;
 public sealed partial class WiperViewModel : ObservableObject, ILoadOnFirstVisit
 {
     /// <summary>The name of the secure-erase method.</summary>
-    internal static readonly string SecureEraseName = WipeMethods.Name(WipeMethod.SecureErase);
+    internal static readonly string SecureEraseName = WipeMethods.Name(WipeMethod.Firmware);
 
     /// <summary>The glyphs the result card uses.</summary>
     private const string GlyphDone = "\uE73E";
@@ -69,9 +70,9 @@ public sealed partial class WiperViewModel : ObservableObject, ILoadOnFirstVisit
 
         foreach (var (content, value) in new[] { ("Free Space Only", false), ("Entire Drive", true) })
             Modes.Add(new Choice<bool>(content, value, value == false, v => EntireDrive = v));
-        foreach (var value in new[] { WipeMethod.Zeros, WipeMethod.Dod, WipeMethod.DodEce, WipeMethod.Gutmann })
+        foreach (var value in new[] { WipeMethod.Zeros, WipeMethod.Dod3, WipeMethod.Dod7, WipeMethod.Pass30 })
             MethodChoices.Add(new Choice<WipeMethod>(WipeMethods.Name(value), value, value == Method, v => Method = v));
-        foreach (var value in new[] { WipeLevel.Quick, WipeLevel.Thorough, WipeLevel.High })
+        foreach (var value in new[] { WipeLevel.Quick, WipeLevel.Thorough, WipeLevel.Secure })
             LevelChoices.Add(new Choice<WipeLevel>(WipeMethods.LevelName(value), value, value == Level, v => Level = v));
         foreach (var value in DiskFormat.FileSystems)
             FileSystemChoices.Add(new Choice<string>(value, value, value == FileSystem,
@@ -93,7 +94,7 @@ public sealed partial class WiperViewModel : ObservableObject, ILoadOnFirstVisit
     private WipeLevel _level;
 
     /// <summary>What overwrites the drive.</summary>
-    private WipeMethod _method = WipeMethod.Dod;
+    private WipeMethod _method = WipeMethod.Dod3;
 
     /// <summary>Whether the drive is left with no partitions and no format afterwards.</summary>
     private bool _leaveUninitialized;
@@ -209,16 +210,16 @@ public sealed partial class WiperViewModel : ObservableObject, ILoadOnFirstVisit
     private void UseGiveAway()
     {
         WipeLevel level = WipeMethods.GiveAwayLevel(TickedKinds);
-        if (level == WipeLevel.High && Method == WipeMethod.Zeros)
+        if (level == WipeLevel.Secure && Method == WipeMethod.Zeros)
         {
             foreach (var choice in MethodChoices)
-                choice.IsSelected = choice.Value == WipeMethod.Dod;
+                choice.IsSelected = choice.Value == WipeMethod.Dod3;
         }
         foreach (var choice in LevelChoices)
             choice.IsSelected = choice.Value == level;
     }
 
-    public bool ShowSecurity => !EntireDrive || Level == WipeLevel.High;
+    public bool ShowSecurity => !EntireDrive || Level == WipeLevel.Secure;
 
     public bool ShowVerify => EntireDrive && Level != WipeLevel.Quick;
 
@@ -601,8 +602,8 @@ public sealed partial class WiperViewModel : ObservableObject, ILoadOnFirstVisit
             string hint = Method switch
             {
                 WipeMethod.Zeros => "One pass of zeros (NIST SP 800-88 Clear) is enough for any modern hard drive and is the quickest.",
-                WipeMethod.Dod => "DoD 5220.22-M: zeros, then ones, then random data." + (EntireDrive && Verify ? " The last pass is read back to check it." : ""),
-                WipeMethod.DodEce => "DoD 5220.22-M ECE: the three DoD passes, a random pass, then the three DoD passes again. Takes about seven times as long.",
+                WipeMethod.Dod3 => "DoD 5220.22-M: zeros, then ones, then random data." + (EntireDrive && Verify ? " The last pass is read back to check it." : ""),
+                WipeMethod.Dod7 => "DoD 5220.22-M ECE: the three DoD passes, a random pass, then the three DoD passes again. Takes about seven times as long.",
                 _ => "30 passes: the DoD pattern (zeros, ones, random) ten times over. It isn't a published standard and no modern drive needs it; it takes about 30 times as long as one pass."
             };
             return hint + (EntireDrive ? SsdNote : "");
@@ -617,7 +618,7 @@ public sealed partial class WiperViewModel : ObservableObject, ILoadOnFirstVisit
                 return "Everything on the ticked drives is destroyed and can't be recovered. Drives that hold Windows, QuameRa, your user folder or programs can't be ticked.";
             WipeableDrive? drive = SelectedDrive;
             if (drive == null) return "";
-            bool ssd = drive.Kind is MediaKind.Ssd or MediaKind.Nvme;
+            bool ssd = drive.Kind is MediaKind.Ssd or MediaKind.NvmeSsd;
             return ByteSize.Format(drive.Free) + " of free space on " + drive.Letter + ": will be overwritten. Your files are not touched." +
                    (ssd ? " This is an SSD: Windows already clears deleted data on it in the background, so overwriting free space mostly adds wear." : "");
         }
