@@ -17,7 +17,11 @@ namespace QuameRa.App;
 /// </summary>
 public static class FileIcons
 {
-    private static readonly ConcurrentDictionary<string, ImageSource?> Cache = new(StringComparer.OrdinalIgnoreCase);
+    // Apart, so that ProgramOf runs without loading WPF.
+    private static class Loaded
+    {
+        public static readonly ConcurrentDictionary<string, ImageSource?> Cache = new(StringComparer.OrdinalIgnoreCase);
+    }
 
     /// <summary>
     /// The program a command line starts: the full path of the file it names (an .exe, or a .lnk
@@ -71,7 +75,7 @@ public static class FileIcons
     {
         var (file, index) = Parse(path);
         if (file.Length == 0) return null;
-        return Cache.GetOrAdd($"{file}|{index}", _ => Extract(file, index) ?? (index == 0 ? ShellIcon(file) : null));
+        return Loaded.Cache.GetOrAdd($"{file}|{index}", _ => Extract(file, index) ?? (index == 0 ? ShellIcon(file) : null));
     }
 
     /// <summary>Splits Uninstall's DisplayIcon value into the file and icon index: "C:\a\b.exe,0".</summary>

@@ -548,7 +548,7 @@ public sealed class IntegrityCheckViewModel : ObservableObject, ILoadOnFirstVisi
                 IntegrityResult.RepairRecommended => repair
                     ? "Windows couldn't get clean copies to repair with. Check the internet connection and try again. " + IntegrityCheck.DismError(run.Lines)
                     : "Damage found. Choose Repair.",
-                IntegrityResult.Unclear => "Finished. See Details for Windows' message.",
+                IntegrityResult.Finished => "Finished. See Details for Windows' message.",
                 _ => $"Windows' tool stopped with code {run.ExitCode}. See Details.",
             },
             repair ? "Repaired" : "Checked");
@@ -614,7 +614,7 @@ public sealed class IntegrityCheckViewModel : ObservableObject, ILoadOnFirstVisi
                 IntegrityResult.RepairRecommended => repair
                     ? "Some files couldn't be repaired. Repair the Windows Component Store, then repair System Files again."
                     : "Damaged or changed files found. Choose Repair.",
-                IntegrityResult.Unclear => "Finished. See Details for Windows' message.",
+                IntegrityResult.Finished => "Finished. See Details for Windows' message.",
                 _ => "Windows couldn't run the check. Restart the PC and try again.",
             },
             repair ? "Repaired" : "Checked");

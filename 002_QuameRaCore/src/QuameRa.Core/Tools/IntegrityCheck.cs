@@ -69,14 +69,14 @@ public static partial class IntegrityCheck
         var all = string.Join(" ", lines);
         bool Has(string s) => all.Contains(s, StringComparison.OrdinalIgnoreCase);
 
-        if (Has("repair pending") || Has("requires reboot") || Has("pending which requires")) return IntegrityResult.RestartNeeded;
-        if (Has("did not find any integrity violations")) return IntegrityResult.Healthy;
-        if (Has("unable to fix some")) return IntegrityResult.ProblemsFound;
-        if (Has("successfully repaired")) return !Has("reboot") && !Has("restart") ? IntegrityResult.Repaired : IntegrityResult.RestartNeeded;
-        if (Has("found integrity violations") || Has("found corrupt files")) return IntegrityResult.ProblemsFound;
+        if (Has("repair pending") || Has("requires reboot") || Has("pending which requires")) return IntegrityResult.RepairScheduled;
+        if (Has("did not find any integrity violations")) return IntegrityResult.NoProblems;
+        if (Has("unable to fix some")) return IntegrityResult.RepairRecommended;
+        if (Has("successfully repaired")) return !Has("reboot") && !Has("restart") ? IntegrityResult.Repaired : IntegrityResult.RepairScheduled;
+        if (Has("found integrity violations") || Has("found corrupt files")) return IntegrityResult.RepairRecommended;
 
-        if (Has("could not perform") || Has("could not start") || Has("must be an administrator")) return IntegrityResult.CouldNotCheck;
-        return !lines.Any() ? IntegrityResult.CouldNotCheck : IntegrityResult.Finished;
+        if (Has("could not perform") || Has("could not start") || Has("must be an administrator")) return IntegrityResult.CouldNotRun;
+        return !lines.Any() ? IntegrityResult.CouldNotRun : IntegrityResult.Finished;
     }
 
     // English is forced with /English, so the wording ReadDism looks for is the same on any Windows.
@@ -90,19 +90,19 @@ public static partial class IntegrityCheck
 
         // DISM sometimes exits 0 while printing nothing. That is NOT "healthy" -- it is a tool that could
         // not say anything at all.
-        if (all.Trim().Length == 0) return IntegrityResult.CouldNotCheck;
+        if (all.Trim().Length == 0) return IntegrityResult.CouldNotRun;
 
         // 3010 is what DISM returns when it repaired what it repaired but wants a restart to finish.
-        if (exitCode == 3010 || Has("restart Windows to complete")) return IntegrityResult.RestartNeeded;
+        if (exitCode == 3010 || Has("restart Windows to complete")) return IntegrityResult.RepairScheduled;
 
         if (exitCode != 0)
             return Has("source files could not be found") || Has("0x800f081f")
-                ? IntegrityResult.ProblemsFound
-                : IntegrityResult.CouldNotCheck;
+                ? IntegrityResult.RepairRecommended
+                : IntegrityResult.CouldNotRun;
 
-        if (Has("cannot be repaired") || Has("is repairable")) return IntegrityResult.ProblemsFound;
+        if (Has("cannot be repaired") || Has("is repairable")) return IntegrityResult.RepairRecommended;
         if (Has("corruption was repaired")) return IntegrityResult.Repaired;
-        if (Has("No component store corruption detected") || Has("completed successfully")) return IntegrityResult.Healthy;
+        if (Has("No component store corruption detected") || Has("completed successfully")) return IntegrityResult.NoProblems;
         return IntegrityResult.Finished;
     }
 
@@ -137,12 +137,12 @@ public static partial class IntegrityCheck
     /// could NOT fix or could not check. A repair scheduled for the next restart is reported as such.
     /// </summary>
     public static IntegrityResult ReadChkdsk(int exitCode, bool repair, bool scheduled) =>
-        scheduled ? IntegrityResult.RestartNeeded : exitCode switch
+        scheduled ? IntegrityResult.RepairScheduled : exitCode switch
         {
-            0 or 2 => IntegrityResult.Healthy,
-            1 => repair ? IntegrityResult.Repaired : IntegrityResult.ProblemsFound,
-            3 => IntegrityResult.ProblemsFound,
-            _ => IntegrityResult.CouldNotCheck,
+            0 or 2 => IntegrityResult.NoProblems,
+            1 => repair ? IntegrityResult.Repaired : IntegrityResult.RepairRecommended,
+            3 => IntegrityResult.RepairRecommended,
+            _ => IntegrityResult.CouldNotRun,
         };
 
     /// <summary>
@@ -371,18 +371,18 @@ public static partial class IntegrityCheck
     /// </summary>
     public static (IntegrityResult Result, string Message) Judge(long? healthStatus, int? temperatureC, int? wearPercent, long? uncorrectedErrors)
     {
-        if (healthStatus == 2) return (IntegrityResult.ProblemsFound, "The drive reports it is failing. Back up its files now and replace it.");
-        if (healthStatus == 1) return (IntegrityResult.Attention, "The drive warns it may fail. Back up its files soon.");
+        if (healthStatus == 2) return (IntegrityResult.RepairRecommended, "The drive reports it is failing. Back up its files now and replace it.");
+        if (healthStatus == 1) return (IntegrityResult.ProblemsFound, "The drive warns it may fail. Back up its files soon.");
 
         var reasons = new List<string>();
         if (wearPercent >= 90) reasons.Add($"{wearPercent}% of its rated life is used up");
         if (uncorrectedErrors > 0) reasons.Add($"{uncorrectedErrors} read or write errors it couldn't correct");
         if (temperatureC >= 70) reasons.Add($"it's running hot ({temperatureC} °C)");
-        if (reasons.Count > 0) return (IntegrityResult.Attention, "Worth watching: " + string.Join(", ", reasons) + ".");
+        if (reasons.Count > 0) return (IntegrityResult.ProblemsFound, "Worth watching: " + string.Join(", ", reasons) + ".");
 
         return healthStatus == 0
-            ? (IntegrityResult.Healthy, "Healthy.")
-            : (IntegrityResult.CouldNotCheck, "The drive didn't share its health.");
+            ? (IntegrityResult.NoProblems, "Healthy.")
+            : (IntegrityResult.CouldNotRun, "The drive didn't share its health.");
     }
 
     /// <summary>The wevtutil query for the System log's drive errors and warnings over the last <paramref name="days"/> days.</summary>

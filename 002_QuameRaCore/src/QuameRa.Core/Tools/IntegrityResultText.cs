@@ -5,13 +5,13 @@ public static class IntegrityResultText
 {
     public static string Name(IntegrityResult r) => r switch
     {
-        IntegrityResult.Healthy => "No Problems",
+        IntegrityResult.NoProblems => "No Problems",
         IntegrityResult.Repaired => "Repaired",
-        IntegrityResult.Attention => "Needs Attention",
-        IntegrityResult.ProblemsFound => "Problems Found",
-        IntegrityResult.RestartNeeded => "Restart Needed",
+        IntegrityResult.ProblemsFound => "Needs Attention",
+        IntegrityResult.RepairRecommended => "Problems Found",
+        IntegrityResult.RepairScheduled => "Restart Needed",
         IntegrityResult.Finished => "Finished",
-        IntegrityResult.CouldNotCheck => "Couldn't Check",
+        IntegrityResult.CouldNotRun => "Couldn't Check",
         IntegrityResult.NotSupported => "Not Supported",
         _ => "Not Checked",
     };
@@ -19,8 +19,8 @@ public static class IntegrityResultText
     /// <summary>The tone of the status colour.</summary>
     public static string Tone(IntegrityResult r) => r switch
     {
-        IntegrityResult.Healthy or IntegrityResult.Repaired => "good",
-        IntegrityResult.ProblemsFound => "bad",
+        IntegrityResult.NoProblems or IntegrityResult.Repaired => "good",
+        IntegrityResult.RepairRecommended => "bad",
         _ => "warn",
     };
 }
