@@ -16,7 +16,7 @@ public partial class WelcomeWindow : Window
         MaxHeight = SystemParameters.WorkArea.Height - 24;
 
         Title = "Getting Started - " + AppInfo.Name;
-        SloganText.Text = ThemeManager.Slogan;
+        SloganText.Text = AppInfo.Slogan;
 
         FeatureList.ItemsSource = Features;
 
