@@ -134,4 +134,22 @@ public sealed class FileToolsTests : IDisposable
         Assert.Equal("a.txt", File.ReadAllText(Path.Combine(_root, "a.txt")));
         Assert.False(File.Exists(journal));
     }
+
+    [Fact]
+    public void Rename_TakenToken_ReadsTheDateFromThePicturesExif()
+    {
+        // A JPEG holding only an Exif block: a first directory pointing at the Exif one, which holds DateTimeOriginal.
+        byte[] tiff = [(byte)'I', (byte)'I', 42, 0, 8, 0, 0, 0, 1, 0, 0x69, 0x87, 4, 0, 1, 0, 0, 0, 26, 0, 0, 0, 0, 0, 0, 0,
+                       1, 0, 0x03, 0x90, 2, 0, 20, 0, 0, 0, 44, 0, 0, 0, 0, 0, 0, 0, .. Encoding.ASCII.GetBytes("2023:07:14 09:30:00\0")];
+        var path = Path.Combine(_root, "photo.jpg");
+        File.WriteAllBytes(path, [0xFF, 0xD8, 0xFF, 0xE1, 0, (byte)(8 + tiff.Length), .. "Exif\0\0"u8, .. tiff, 0xFF, 0xD9]);
+
+        var taken = PictureDates.Taken(path);
+        Assert.Equal(new DateTime(2023, 7, 14, 9, 30, 0), taken);
+        Assert.Null(PictureDates.Taken(Write("plain.jpg", "not a picture")));
+
+        var file = new RenameFile(path, 1, new DateTime(2024, 1, 1), new DateTime(2024, 1, 1), taken);
+        var plan = MassRenamer.Plan([file], new RenameRules { Pattern = "{taken} {num:3}" }, new Dictionary<string, HashSet<string>>(), new HashSet<string>());
+        Assert.Equal("2023-07-14 001.jpg", plan[0].NewName);
+    }
 }
