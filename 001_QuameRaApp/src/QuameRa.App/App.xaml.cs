@@ -32,6 +32,7 @@ public partial class App : Application
 
     void Start(string[] startArgs)
     {
+        if (UninstallCleanup.TryRunWithoutWindow(startArgs)) { Shutdown(); return; }
         Settings.Load();
         Supporter.Refresh();
 
