@@ -111,7 +111,7 @@ public partial class ScheduleEditWindow : Window
 		}
 		TimeBox.SelectedItem = TimeBox.Items.Cast<ComboBoxItem>().FirstOrDefault(i => (TimeSpan)i.Tag == s.Time) ?? TimeBox.Items[18]; // 9:00 AM
 
-		(s.Repeat == ScheduleRepeat.Month ? MonthlyBox : WeeklyBox).IsChecked = true;
+		(s.Repeat == ScheduleRepeat.Monthly ? MonthlyBox : WeeklyBox).IsChecked = true;
 
 		// Greyed out, not hidden, where there is no administrator to switch to.
 		AdminSwitch.IsEnabled = ScheduledCleaning.CanRunAsAdmin;
@@ -169,6 +169,58 @@ public partial class ScheduleEditWindow : Window
 	}
 
 	private void Clear_Click(object sender, RoutedEventArgs e) => Pick(_ => false);
+
+	/// <summary>Checks the schedule, registers its Windows task, keeps it in the settings and closes.</summary>
+	private void Save_Click(object sender, RoutedEventArgs e)
+	{
+		var s = new CleaningSchedule
+		{
+			Name = NameBox.Text.Trim(),
+			Targets = AllItems.Where(i => i.IsChecked).Select(i => i.Target.Id).ToList(),
+			Repeat = MonthlyBox.IsChecked == true ? ScheduleRepeat.Monthly : ScheduleRepeat.Weekly,
+			Days = DayButtons.Children.OfType<System.Windows.Controls.Primitives.ToggleButton>()
+				.Where(b => b.IsChecked == true).Select(b => (DayOfWeek)b.Tag).ToList(),
+			DayOfMonth = (int)((ComboBoxItem)DayOfMonthBox.SelectedItem).Tag,
+			Time = (TimeSpan)((ComboBoxItem)TimeBox.SelectedItem).Tag,
+			AsAdmin = AdminSwitch.IsChecked == true,
+		};
+		if (_original is not null)
+		{
+			// The same schedule, so the same task and the same record of its last run.
+			s.Id = _original.Id;
+			s.LastRunUtc = _original.LastRunUtc;
+			s.LastResult = _original.LastResult;
+		}
+		if (s.Problem() is { } problem)
+		{
+			Dialogs.Info(problem, Heading.Text);
+			return;
+		}
+
+		try
+		{
+			ScheduledCleaning.Register(s);
+		}
+		catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception)
+		{
+			Dialogs.Error("Windows couldn't create the task for this schedule: " + ex.Message, Heading.Text);
+			return;
+		}
+
+		var schedules = Settings.Current.Schedules;
+		var at = _original is null ? -1 : schedules.IndexOf(_original);
+		if (at >= 0)
+		{
+			schedules[at] = s;
+		}
+		else
+		{
+			schedules.Add(s);
+		}
+		Settings.Current.Save();
+		_saved = s;
+		Close();
+	}
 }
 
 /// <summary>Chooses a template for each section in the settings list.</summary>

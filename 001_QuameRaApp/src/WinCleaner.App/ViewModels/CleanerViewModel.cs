@@ -107,8 +107,8 @@ public sealed class CleanerViewModel : ObservableObject
         };
 
         var ordered = CleanCatalog.Order(Targets.Select(t => t.Target), key,
-            descending: Sort != CleanSort.Name,
-            filter: Sort == CleanSort.Default ? t => byTarget[t].IsChecked : null);
+            windowsFirst: Sort == CleanSort.Default,
+            ticked: Sort == CleanSort.Default ? t => byTarget[t].IsChecked : null);
 
         for (var position = 0; position < ordered.Count; position++)
         {
