@@ -103,7 +103,7 @@ public static class DriveHealthCheck
     }
 
     /// <summary>A value read as a number, or null where it isn't one.</summary>
-    static long? Number(object? value)
+    internal static long? Number(object? value)
     {
         try
         {
@@ -279,7 +279,7 @@ public static class DriveHealthCheck
         var verdict = bad.Count > 0 ? DriveVerdict.Failing
                     : worn.Count > 0 ? DriveVerdict.Warning
                     : anything ? DriveVerdict.Healthy
-                    : DriveVerdict.Unknown;
+                    : DriveVerdict.NotChecked;
 
         var reasons = bad.Concat(worn).ToList();
         var summary = verdict switch
