@@ -1,6 +1,8 @@
 using System.IO;
 using System.Windows;
 using Microsoft.Win32;
+using QuameRa.Core.Startup;
+using QuameRa.Core.Util;
 
 namespace QuameRa.App;
 
@@ -57,6 +59,34 @@ public partial class AddStartupWindow : Window
             _suggestedName = Path.GetFileNameWithoutExtension(file);
             NameBox.Text = _suggestedName;
         }
+    }
+
+    // A program goes in the Run list; a shortcut is copied (or moved) into the Startup folder. Either
+    // is put in the way a removed entry is put back, so it starts on.
+    void Add_Click(object sender, RoutedEventArgs e)
+    {
+        var file = FileBox.Text.Trim().Trim('"');
+        var name = NameBox.Text.Trim();
+        if (name.Length == 0) name = Path.GetFileNameWithoutExtension(file);
+        bool allUsers = AllUsersSwitch.IsChecked == true, shortcut = IsShortcut(file);
+        var entry = shortcut
+            ? new StartupRecord { Name = name, FileName = name + ".lnk", ShortcutCopy = Path.GetFileName(file),
+                                  Source = allUsers ? StartupSource.CommonStartupFolder : StartupSource.UserStartupFolder }
+            : new StartupRecord { Name = name, Command = $"\"{file}\"",
+                                  Source = allUsers ? StartupSource.MachineRunKey : StartupSource.UserRunKey };
+        try
+        {
+            StartupManager.Restore(entry, Path.GetDirectoryName(file)!);
+            if (shortcut && MoveSwitch.IsChecked == true) File.Delete(file);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.SecurityException or ArgumentException)
+        {
+            Dialogs.Error($"'{name}' couldn't be added to startup:\n\n{ex.Message}");
+            return;
+        }
+        ActivityLog.Write("Startup", $"Added '{name}' ({file}) to startup" + (allUsers ? " for all users" : ""));
+        Added = name;
+        DialogResult = true;
     }
 
     static bool IsShortcut(string file) => Path.GetExtension(file).Equals(".lnk", StringComparison.OrdinalIgnoreCase);

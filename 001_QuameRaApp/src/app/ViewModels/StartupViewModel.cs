@@ -135,7 +135,7 @@ public IReadOnlyList<StartupItemViewModel> Highlighted{get;set;}=[];
         var added=AddStartupWindow.Ask();
         if(added==null) return;
         Refresh();
-        Selected=Items.FirstOrDefault(i=>string.Equals(i.Item.FilePath,added,StringComparison.OrdinalIgnoreCase));
+        Selected=Items.FirstOrDefault(i=>string.Equals(i.Name,added,StringComparison.OrdinalIgnoreCase));
     }
     /// <summary>Turns off the picked entries.</summary>
     public ICommand DisableSelectedCommand { get; }

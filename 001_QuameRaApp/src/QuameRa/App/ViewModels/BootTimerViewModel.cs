@@ -128,6 +128,27 @@ public sealed class BootTimerViewModel : ObservableObject, ILoadOnFirstVisit
         ShowState();
     }
 
+    /// <summary>
+    /// Reads what was saved the first time the page is shown. After the restart Restart and Time
+    /// asked for, Windows reopens QuameRa on this page, and this is where the timing goes on.
+    /// </summary>
+    public async void EnsureLoaded()
+    {
+        if (_loaded) return;
+        _loaded = true;
+        _state = CoreBoot.Load(BootProbe.StateFile);
+        if (!CoreBoot.RestartHappened(_state, BootProbe.BootUtc))
+        {
+            IsWaiting = _state.PendingSinceUtc is not null;
+            ShowState();
+            return;
+        }
+        Try(() => BootProbe.SetReopen(false));
+        IsMeasuring = true;
+        try { await MeasureAsync(); }
+        catch (OperationCanceledException) { }     // Cancel has already put the page back
+    }
+
     // ---- Measure and report --------------------------------------------------
 
     async Task MeasureAsync()
@@ -148,9 +169,7 @@ public sealed class BootTimerViewModel : ObservableObject, ILoadOnFirstVisit
         }
         _state.History.RemoveAll(r => Math.Abs((r.RequestedUtc - report.RequestedUtc).TotalHours) < 10);
         MergeWindowsLog(report);
-        _state.History.Add(CoreBoot.HistoryEntry(report));
-        while (_state.History.Count > CoreBoot.MaximumHistory) _state.History.RemoveAt(0);
-        _state.Last = report;
+        CoreBoot.Finish(_state, report);
         Save();
         ShowState();
     }
