@@ -171,7 +171,7 @@ public sealed class DiskAnalyzerViewModel : ObservableObject
         try
         {
             var token = _cts.Token;
-            _scan = await Task.Run(() => DiskAnalyzer.Scan(target.Roots, progress: progress, token: token));
+            _scan = await Task.Run(() => DiskAnalyzer.Scan(target.Roots, progress: progress, ct: token));
 
             var notes = new List<string>();
             if (_scan.Root.Skipped > 0)

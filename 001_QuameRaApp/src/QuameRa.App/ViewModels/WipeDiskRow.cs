@@ -21,7 +21,7 @@ public sealed class WipeDiskRow : ObservableObject
     {
         "Partition Data Only" => "Only the partition data is removed. " +
             "The drive looks empty, but the old files could still be recovered.",
-        WiperViewModel.SecureEraseName => "The drive runs its own built-in secure erase. " +
+        _ when Method == WiperViewModel.SecureEraseName => "The drive runs its own built-in secure erase. " +
             "It wipes the data, not the drive's firmware, so the drive keeps working. " +
             "If the drive doesn't offer one, it's overwritten with random data instead.",
         _ => $"Every part of the drive is overwritten ({Method}).",

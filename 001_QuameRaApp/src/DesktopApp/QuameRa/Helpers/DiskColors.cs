@@ -94,4 +94,38 @@ namespace QuameRa.App.Views
             HighlightKind = null;
         }
     }
+    /// <summary>
+    /// The colour each kind of file is drawn in, lighter on a dark theme. <see cref="Changed"/> is raised
+    /// when the theme changes, so what was drawn can be drawn again.
+    /// </summary>
+    public static class DiskColors
+    {
+        // In FileKind's order: archives, documents, music, other, pictures, programs, videos.
+        private static readonly string[] Light = ["#8E6C3A", "#2F7ED8", "#D6477A", "#8A8F98", "#2E9E6A", "#7A5AD6", "#E07B24"];
+        private static readonly string[] Dark = ["#C49A5C", "#5FA3F0", "#F07AA3", "#A9AEB6", "#4CC28D", "#A08AF0", "#F5A05A"];
+        private static Brush[]? _fills;
+
+        static DiskColors() => ThemeManager.Applied += () =>
+        {
+            _fills = null;
+            Changed?.Invoke();
+        };
+
+        /// <summary>Raised after a theme change.</summary>
+        public static event Action? Changed;
+
+        public static Brush Fill(FileKind kind) => (_fills ??= Build())[(int)kind];
+
+        private static Brush[] Build()
+        {
+            var dark = Application.Current?.TryFindResource("Bg") is SolidColorBrush { Color: var bg }
+                       && bg.R * 299 + bg.G * 587 + bg.B * 114 < 128_000;
+            return (dark ? Dark : Light).Select(hex =>
+            {
+                var brush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex));
+                brush.Freeze();
+                return (Brush)brush;
+            }).ToArray();
+        }
+    }
 }
