@@ -18,6 +18,8 @@ public sealed record OptimizeDrive(
 
     public string Display => $"{Letter}:  " + (string.IsNullOrEmpty(Label) ? "Local Disk" : Label);
 
+    public string KindName => MediaKindText.Name(Kind);
+
     /// <summary>What optimizing the drive does, in words.</summary>
     public string ActionName => Action switch
     {
