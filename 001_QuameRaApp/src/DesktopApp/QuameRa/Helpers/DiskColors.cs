@@ -118,9 +118,7 @@ namespace QuameRa.App.Views
 
         private static Brush[] Build()
         {
-            var dark = Application.Current?.TryFindResource("Bg") is SolidColorBrush { Color: var bg }
-                       && bg.R * 299 + bg.G * 587 + bg.B * 114 < 128_000;
-            return (dark ? Dark : Light).Select(hex =>
+            return (ThemeManager.IsDark ? Dark : Light).Select(hex =>
             {
                 var brush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex));
                 brush.Freeze();
