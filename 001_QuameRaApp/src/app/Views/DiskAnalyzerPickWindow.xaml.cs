@@ -40,7 +40,7 @@ public partial class DiskAnalyzerPickWindow : Window
     {
         var ticked = _drives.Where(d => d.IsChecked).ToList();
         if (ticked.Count == 0) return;
-        Target = new DiskTarget(ticked.Select(d => (d.Root, d.Name)).ToList(),
+        Target = new DiskTarget(ticked.Select(d => (d.Root, (string?)d.Name)).ToList(),
             ticked.Count == 1 ? ticked[0].Name : ticked.Count == _drives.Count ? "all drives" : $"{ticked.Count} drives");
         DialogResult = true;
     }
