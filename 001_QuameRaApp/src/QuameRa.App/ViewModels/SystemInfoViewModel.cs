@@ -55,7 +55,7 @@ public sealed class SystemInfoViewModel : ObservableObject, ILoadOnFirstVisit
     string _status = "";
 
     public IReadOnlyList<ReportFormatOption> ReportFormats { get; } =
-        SystemReport.Formats.Select(f => new ReportFormatOption(f.Format, f.Label)).ToList();
+        SystemReport.Formats.Select(f => new ReportFormatOption(f.Format, f.Name)).ToList();
 
     public SystemInfoViewModel()
     {
@@ -367,7 +367,7 @@ public sealed class SystemInfoViewModel : ObservableObject, ILoadOnFirstVisit
                 : "";
         var font = Application.Current.TryFindResource("FontBody") as System.Windows.Media.FontFamily;
         return new ReportStyle(
-            Bg: Hex("Bg"), Surface: Hex("Surface"), Text: Hex("Text"), Muted: Hex("Muted"),
+            Background: Hex("Bg"), Surface: Hex("Surface"), Text: Hex("Text"), Muted: Hex("Muted"),
             Line: Hex("Line"), Accent: Hex("Accent"), AccentText: Hex("AccentText"),
             Font: font?.Source ?? "");
     }

@@ -128,6 +128,27 @@ public static class PointInTimeRestore
     }
 
     /// <summary>
+    /// The settings in force. A value under its own name is the organization's (policy); the
+    /// "_UX"-suffixed one is what was chosen on this PC (see <see cref="Write"/>). Missing values
+    /// fall back to Windows' stock frequency and retention and to 1/50th of the system drive.
+    /// </summary>
+    public static PitrSettings ReadSettings()
+    {
+        using var key = OpenLocalMachine(SettingsKey);
+        int? Dword(string name) => key?.GetValue(name) is int v ? v : null;
+
+        var active = Dword(EnabledValue) ?? Dword(EnabledValue + "_UX");
+        var policy = new[] { EnabledValue, FrequencyValue, RetentionValue, MaxSpaceValue }.Any(n => Dword(n) is not null);
+
+        return new PitrSettings(
+            active is > 0,
+            Effective(Dword(FrequencyValue), Dword(FrequencyValue + "_UX"), DefaultFrequencyMinutes),
+            Effective(Dword(RetentionValue), Dword(RetentionValue + "_UX"), DefaultRetentionMinutes),
+            Effective(Dword(MaxSpaceValue), Dword(MaxSpaceValue + "_UX"), DefaultSpaceMb(SystemDriveSize())),
+            policy);
+    }
+
+    /// <summary>
     /// Writes one setting as its "_UX"-suffixed DWORD under
     /// <see cref="SettingsKey"/>, after backing up that key. Returns the
     /// backup path.

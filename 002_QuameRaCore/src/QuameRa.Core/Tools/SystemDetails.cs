@@ -9,7 +9,7 @@ namespace QuameRa.Core.Tools;
 /// What Windows tells about the machine through WMI: a query's rows as column/value
 /// dictionaries, and the readers that take a text, a number or a health status out of a row.
 /// </summary>
-public static class SystemDetails
+public static partial class SystemDetails
 {
     /// <summary>
     /// The rows a WQL query returns in a WMI namespace (root\cimv2, root\wmi,
