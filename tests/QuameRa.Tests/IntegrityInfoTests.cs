@@ -8,21 +8,21 @@ public class IntegrityInfoTests
     [Fact]
     public void Sfc_dism_and_chkdsk_output_become_results()
     {
-        Assert.Equal(IntegrityResult.Healthy, IntegrityCheck.ReadSfc(["Windows Resource Protection did not find any integrity violations."], false));
-        Assert.Equal(IntegrityResult.ProblemsFound, IntegrityCheck.ReadSfc(["Windows Resource Protection found corrupt files but was unable to fix some of them."], true));
+        Assert.Equal(IntegrityResult.NoProblems, IntegrityCheck.ReadSfc(["Windows Resource Protection did not find any integrity violations."], false));
+        Assert.Equal(IntegrityResult.RepairRecommended, IntegrityCheck.ReadSfc(["Windows Resource Protection found corrupt files but was unable to fix some of them."], true));
         Assert.Equal(IntegrityResult.Repaired, IntegrityCheck.ReadSfc(["Windows Resource Protection found corrupt files and successfully repaired them."], true));
-        Assert.Equal(IntegrityResult.CouldNotCheck, IntegrityCheck.ReadSfc([], false));
+        Assert.Equal(IntegrityResult.CouldNotRun, IntegrityCheck.ReadSfc([], false));
 
-        Assert.Equal(IntegrityResult.RestartNeeded, IntegrityCheck.ReadDism(3010, ["The restore operation completed successfully."], true));
-        Assert.Equal(IntegrityResult.CouldNotCheck, IntegrityCheck.ReadDism(0, [" "], false));
-        Assert.Equal(IntegrityResult.ProblemsFound, IntegrityCheck.ReadDism(0, ["The component store is repairable."], false));
-        Assert.Equal(IntegrityResult.ProblemsFound, IntegrityCheck.ReadDism(-2146498529, ["Error: 0x800f081f", "The source files could not be found."], true));
+        Assert.Equal(IntegrityResult.RepairScheduled, IntegrityCheck.ReadDism(3010, ["The restore operation completed successfully."], true));
+        Assert.Equal(IntegrityResult.CouldNotRun, IntegrityCheck.ReadDism(0, [" "], false));
+        Assert.Equal(IntegrityResult.RepairRecommended, IntegrityCheck.ReadDism(0, ["The component store is repairable."], false));
+        Assert.Equal(IntegrityResult.RepairRecommended, IntegrityCheck.ReadDism(-2146498529, ["Error: 0x800f081f", "The source files could not be found."], true));
         Assert.Equal("Error: 0x800f081f", IntegrityCheck.DismError(["Error: 0x800f081f", "The source files could not be found."]));
 
-        Assert.Equal(IntegrityResult.Healthy, IntegrityCheck.ReadChkdsk(0, false, false));
-        Assert.Equal(IntegrityResult.ProblemsFound, IntegrityCheck.ReadChkdsk(1, false, false));
+        Assert.Equal(IntegrityResult.NoProblems, IntegrityCheck.ReadChkdsk(0, false, false));
+        Assert.Equal(IntegrityResult.RepairRecommended, IntegrityCheck.ReadChkdsk(1, false, false));
         Assert.Equal(IntegrityResult.Repaired, IntegrityCheck.ReadChkdsk(1, true, false));
-        Assert.Equal(IntegrityResult.RestartNeeded, IntegrityCheck.ReadChkdsk(3, true, true));
+        Assert.Equal(IntegrityResult.RepairScheduled, IntegrityCheck.ReadChkdsk(3, true, true));
         Assert.Equal(["C:", "/scan"], IntegrityCheck.ChkdskArgs("C", "NTFS", false, false, true));
         Assert.Equal(["D:", "/r", "/x"], IntegrityCheck.ChkdskArgs("D:", "exFAT", true, true, false));
         Assert.Equal(["C:", "/f"], IntegrityCheck.ChkdskArgs("C:\\", "NTFS", true, false, true));
