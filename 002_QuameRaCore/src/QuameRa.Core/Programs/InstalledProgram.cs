@@ -100,6 +100,9 @@ public sealed class InstalledProgram
             : null;
     }
 
+    /// <summary>Whether <see cref="RepairCommand"/> offers a repair at all.</summary>
+    public bool CanRepair => RepairCommand() is not null;
+
     /// <summary>The name of the uninstall subkey.</summary>
     public string KeyName { get; init; } = "";
 }
