@@ -73,7 +73,7 @@ public sealed class RegistryProgramsTests : IDisposable
         var history = new ProgramHistory();
         history.Add(ProgramChange.Uninstalled, Program("FooApp"), "Removed by its own uninstaller", DateTime.Now, "before.reg");
         history.Add(ProgramChange.Renamed, Program("FooApp"), "Renamed to 'Foo'", DateTime.Now, "rename.reg");
-        history.Add(ProgramChange.EntryRemoved, Program("BarApp"), "Removed from the programs list", DateTime.Now);
+        history.Add(ProgramChange.DeletedEntry, Program("BarApp"), "Removed from the programs list", DateTime.Now);
         history.Save(_dir);
 
         List<ProgramRecord> read = ProgramHistory.Load(_dir).Records;

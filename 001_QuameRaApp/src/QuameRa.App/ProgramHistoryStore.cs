@@ -37,7 +37,7 @@ public static class ProgramHistoryStore
             foreach (Leftover entry in result.Done.Where(d => d.Kind == LeftoverKind.StartupEntry && d.Item is StartupItem))
                 Current.Add(ProgramChange.LeftoverStartup, program, entry.Path, now, null, StartupRecord.KeyOf((StartupItem)entry.Item!));
 
-            var files = result.Done.Where(d => d.Kind is LeftoverKind.Folder or LeftoverKind.Shortcut or LeftoverKind.File).ToList();
+            var files = result.Done.Where(d => d.Kind is LeftoverKind.Folder or LeftoverKind.Shortcut).ToList();
             if (files.Count > 0)
                 Current.Add(ProgramChange.LeftoverFile, program, "Sent to the Recycle Bin:\n" + Lines(files), now);
         });

@@ -450,7 +450,7 @@ public sealed class ProgramsViewModel : ObservableObject, ILoadOnFirstVisit
 
             // Startup entries that point into the program's files or folder are leftovers too.
             IEnumerable<string> folders = before.Concat(found)
-                .Where(f => f.Kind == LeftoverKind.Shortcut).Select(f => f.Path)
+                .Where(f => f.Kind == LeftoverKind.Folder).Select(f => f.Path)
                 .Append(UninstallFlow.InstallFolder(program))
                 .Where(f => f.Length > 0)
                 .Distinct(StringComparer.OrdinalIgnoreCase);
