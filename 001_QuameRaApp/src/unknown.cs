@@ -407,7 +407,7 @@ public sealed partial class DriverCleanerViewModel : ObservableObject, ILoadOnFi
                 return;
             }
             ActivityLog.Write("Driver Cleaner", "Restarting in Safe Mode");
-            if (!DriverTools.Restart(false, true)) {
+            if (!DriverTools.Restart(false, false)) {
                 Dialogs.Info("Windows is set to start in Safe Mode, but it didn't restart. Restart it from the Start menu.", "Restart in Safe Mode");
             }
         }

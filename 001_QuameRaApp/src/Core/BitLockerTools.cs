@@ -72,6 +72,51 @@ public static class BitLockerTools
         catch (Exception e) when (Expected(e) || e is InvalidCastException) { return false; }
     }
 
+    // Where BitLocker stands on the Windows drive: a drive still converting counts as that, a
+    // fully encrypted one as On or Suspended by its protection. Unknown when BitLocker is not
+    // there or could not be asked.
+    public static BitLockerState State()
+    {
+        try
+        {
+            using var volume = Volume();
+            if (volume is null) return BitLockerState.Unknown;
+            using var conversion = volume.InvokeMethod("GetConversionStatus", null, null);
+            if (Convert.ToUInt32(conversion["ReturnValue"]) != 0) return BitLockerState.Unknown;
+            switch (Convert.ToUInt32(conversion["ConversionStatus"]))
+            {
+                case 0: return BitLockerState.Off;
+                case 2 or 4: return BitLockerState.Encrypting;   // underway or paused
+                case 3 or 5: return BitLockerState.Decrypting;
+            }
+            using var protection = volume.InvokeMethod("GetProtectionStatus", null, null);
+            if (Convert.ToUInt32(protection["ReturnValue"]) != 0) return BitLockerState.Unknown;
+            return Convert.ToUInt32(protection["ProtectionStatus"]) == 1 ? BitLockerState.On : BitLockerState.Suspended;
+        }
+        catch (Exception e) when (Expected(e) || e is InvalidCastException) { return BitLockerState.Unknown; }
+    }
+
+    // How much of an encrypt or decrypt run is done, in percent; null when none is underway.
+    // Windows counts the encrypted share, so a decrypt run is done by the rest.
+    public static int? Percent()
+    {
+        try
+        {
+            using var volume = Volume();
+            if (volume is null) return null;
+            using var result = volume.InvokeMethod("GetConversionStatus", null, null);
+            if (Convert.ToUInt32(result["ReturnValue"]) != 0) return null;
+            var encrypted = Convert.ToInt32(result["EncryptionPercentage"]);
+            return Convert.ToUInt32(result["ConversionStatus"]) switch
+            {
+                2 or 4 => encrypted,
+                3 or 5 => 100 - encrypted,
+                _ => null,
+            };
+        }
+        catch (Exception e) when (Expected(e) || e is InvalidCastException) { return null; }
+    }
+
     // The numerical-password protectors' IDs with their recovery passwords, so they can be
     // shown beside a pointer at the account rather than lost with the machine.
     public static List<(string Id, string Password)> RecoveryKeys()
