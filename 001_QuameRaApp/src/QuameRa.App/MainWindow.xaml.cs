@@ -59,9 +59,9 @@ public partial class MainWindow : Window
 
             NewStartupWatch.Start();
 
-            await UpdateService.AutoCheckAsync(s => _vm.Notice = s, background: true);
+            await UpdateService.AutoCheckAsync(s => _vm.Notice = s, atStartup: true);
             var timer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(5) };
-            timer.Tick += async (_, _) => await UpdateService.AutoCheckAsync(s => _vm.Notice = s, background: false);
+            timer.Tick += async (_, _) => await UpdateService.AutoCheckAsync(s => _vm.Notice = s, atStartup: false);
             timer.Start();
         };
     }

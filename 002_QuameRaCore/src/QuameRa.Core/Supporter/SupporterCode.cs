@@ -36,7 +36,7 @@ public static class SupporterCode
                                 System.Security.Cryptography.HashAlgorithmName.SHA256))
                 return (CodeStatus.BadSignature, null);
         }
-        catch (System.Security.Cryptography.CryptographicException)
+        catch (Exception e) when (e is System.Security.Cryptography.CryptographicException or ArgumentException) // ArgumentException: no key
         {
             return (CodeStatus.Unverifiable, null);
         }
