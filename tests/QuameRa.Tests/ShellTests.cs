@@ -1,4 +1,5 @@
 using QuameRa.App;
+using QuameRa.Core.Util;
 
 namespace QuameRa.Tests;
 
@@ -99,5 +100,23 @@ public class ShellTests
         {
             (s.LaunchCount, s.ShowDonationPrompt) = (count, prompt);
         }
+    }
+
+    /// <summary>App.Start's order: an uninstall pass, then a command, and only a real start counts as a launch.</summary>
+    [Fact]
+    public void Start_switches_route_to_an_uninstall_pass_a_command_or_a_counted_launch()
+    {
+        Assert.True(UninstallCleanup.IsCleanupArg(["--Uninstall-User", "5", "1"]));
+        Assert.True(UninstallCleanup.IsCleanupArg(["--uninstall-system"]));
+        Assert.False(UninstallCleanup.IsCleanupArg(["/clean", "--uninstall-user"]));   // only as the first switch
+        Assert.False(UninstallCleanup.TryRunWithoutWindow(["--page=hash"]));
+
+        // The start's own switches aren't commands: the uninstall pass isn't /uninstall, the rest open the window or run a schedule.
+        Assert.False(Cli.IsCommand(["--uninstall-user"]));
+        Assert.False(Cli.IsCommand(["--page=settings", "/schedule:ab12cd34", "/autoclean", "--activate"]));
+
+        Assert.True(LaunchCounter.CountsAsStart(["--page=hash", "--elevated"]));
+        Assert.False(LaunchCounter.CountsAsStart(["--restarted", "--page=hash"]));
+        Assert.False(LaunchCounter.CountsAsStart(["--UPDATED"]));
     }
 }
