@@ -321,6 +321,7 @@ public sealed class MassRenameViewModel : ObservableObject
                 ? "No matching files there." + (patterns.Count == 1 && patterns[0] == "*" ? "" : " Check the file filter.")
                 : $"{files.Count:N0} files loaded {where}. Look through the new names below, then select Rename.";
             if (hitLimit) Summary += $" Only the first {Limit:N0} are listed; run it again for the rest.";
+            _takenRead = false;      // the new files' dates taken aren't read yet
             UpdatePreview();
         }
         catch (OperationCanceledException) { Rows.Clear(); Summary = "Stopped before everything was read. Nothing was changed."; }

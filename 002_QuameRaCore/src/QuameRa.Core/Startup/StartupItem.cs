@@ -20,7 +20,8 @@ public sealed class StartupItem
     /// <summary>The shortcut's full path, for an entry in a Startup folder.</summary>
     public string? FilePath { get; init; }
 
-    public bool Enabled { get; init; } = true;
+    /// <summary>Whether it starts; kept in step by <see cref="StartupManager.SetEnabled"/>.</summary>
+    public bool Enabled { get; set; } = true;
 
     /// <summary>Set when the list was read and the program the entry starts wasn't there.</summary>
     public bool FileMissing { get; init; }
