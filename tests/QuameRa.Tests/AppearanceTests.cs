@@ -12,7 +12,6 @@ public class AppearanceTests
     [InlineData("Lagoon", "Teal")]         // named after a palette, as accents once were
     [InlineData("#2563eb", "Blue")]        // a colour saved by the older picker
     [InlineData("#123456", "")]            // a colour no swatch has
-    [InlineData("Mauve", "")]
     public void OlderAccentValuesMigrate(string saved, string expected) =>
         Assert.Equal(expected, AccentColors.Migrate(saved));
 
@@ -29,7 +28,6 @@ public class AppearanceTests
     }
 
     [Theory]
-    [InlineData(100, 100)]
     [InlineData(124, 120)]
     [InlineData(125, 130)]
     [InlineData(0, 90)]

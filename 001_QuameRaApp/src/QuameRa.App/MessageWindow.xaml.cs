@@ -51,6 +51,7 @@ public partial class MessageWindow : Window
             };
             Buttons.Children.Add(button);
         }
+        SourceInitialized += (_, _) => ThemeManager.ApplyTitleBar(this);
         Loaded += (_, _) =>
         {
             if (defaultButton >= 0 && defaultButton < Buttons.Children.Count)
