@@ -9,6 +9,7 @@ using QuameRa.Core.Util;
 namespace QuameRa.Tests;
 
 /// <summary>Settings, About, Contact &amp; Feedback, the documents, Supporter and updates.</summary>
+[Collection(nameof(SettingsFileTests))]
 public class SettingsAboutTests
 {
     [Fact]
@@ -183,3 +184,7 @@ public class SettingsAboutTests
         Assert.Equal(sections.Order(), CommandLineHelp.SettingsPages.Select(p => p.Key).Order());
     }
 }
+
+/// <summary>Loading, resetting and deleting the settings file replaces Settings.Current, which other tests use: these run alone.</summary>
+[CollectionDefinition(nameof(SettingsFileTests), DisableParallelization = true)]
+public sealed class SettingsFileTests;
