@@ -54,6 +54,7 @@ public class DriversExtensionsTests
         var package = InfReader.Parse("oem7.inf", inf);
 
         Assert.Equal(("oem7.inf", "NVIDIA", "Display", DriverCleaner.DisplayClass), (package.PublishedName, package.Provider, package.ClassName, package.ClassGuid));
+        Assert.Equal(("01/02/2026", "31.0.15.1"), (package.Date, package.Version));
         Assert.Equal(["NVIDIA GeForce RTX \"4090\"; Founders", "NVIDIA RTX A4000"], package.Devices);
         Assert.Equal("NVIDIA GeForce RTX \"4090\"; Founders", package.Description);
         Assert.True(DriverCleaner.IsCandidate(package, DriverVendor.Nvidia));
