@@ -51,9 +51,10 @@ public static class Elevation
     /// </summary>
     public static void RestartElevated(string? pageKey)
     {
-        if (!BackgroundTasks.ConfirmStop("Restart")) return;
+        if (!MainWindow.ConfirmExit("Restart")) return;
         string[] args = pageKey is null ? [LaunchCounter.RestartedArg] : [LaunchCounter.RestartedArg, "--page=" + pageKey];
         if (TryStartElevated(args)) Application.Current.Shutdown();
+        else MainWindow.ExitCancelled();
     }
 
     /// <summary>

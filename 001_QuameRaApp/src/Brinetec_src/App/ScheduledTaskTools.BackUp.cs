@@ -22,7 +22,7 @@ public static partial class ScheduledTaskTools
         {
             return NeedsAdmin(e) ? "Reading it needs administrator rights. Use Restart as Administrator at the top." : e.Message;
         }
-        catch (IOException e)
+        catch (Exception e) when (e is IOException or InvalidDataException)
         {
             return "The backup couldn't be saved: " + e.Message;
         }
