@@ -77,12 +77,19 @@ public partial class AddStartupWindow : Window
         try
         {
             StartupManager.Restore(entry, Path.GetDirectoryName(file)!);
-            if (shortcut && MoveSwitch.IsChecked == true) File.Delete(file);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.SecurityException or ArgumentException)
         {
             Dialogs.Error($"'{name}' couldn't be added to startup:\n\n{ex.Message}");
             return;
+        }
+        if (shortcut && MoveSwitch.IsChecked == true)
+        {
+            try { File.Delete(file); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                Dialogs.Error($"'{name}' was added to startup, but the original shortcut couldn't be removed:\n\n{ex.Message}");
+            }
         }
         ActivityLog.Write("Startup", $"Added '{name}' ({file}) to startup" + (allUsers ? " for all users" : ""));
         Added = name;
