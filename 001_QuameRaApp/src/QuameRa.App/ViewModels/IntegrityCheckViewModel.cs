@@ -173,6 +173,8 @@ public sealed class IntegrityCheckViewModel : ObservableObject, ILoadOnFirstVisi
         }
         catch (OperationCanceledException)
         {
+            foreach (var card in new[] { ComponentStore, DiskHealthCard, FileSystem, History, Memory, SystemFiles }.Where(c => c.IsRunning))
+                card.Finish(IntegrityResult.NotRun, "Stopped before it finished.", "Tried");
             Status = "Stopped.";
         }
         finally
