@@ -46,7 +46,10 @@ public static class PaneSplitter
     private static (DefinitionBase Before, DefinitionBase After)? Pair(GridSplitter s)
     {
         if (s.Parent is not Grid grid) return null;
-        if (s.ResizeDirection == GridResizeDirection.Rows)
+        if (s.ResizeDirection == GridResizeDirection.Rows
+            || (s.ResizeDirection == GridResizeDirection.Auto
+                && s.HorizontalAlignment == HorizontalAlignment.Stretch
+                && (s.VerticalAlignment != VerticalAlignment.Stretch || s.ActualWidth > s.ActualHeight)))
         {
             int row = Grid.GetRow(s);
             return row > 0 && row + 1 < grid.RowDefinitions.Count
