@@ -164,6 +164,7 @@ public sealed class BootTimerViewModel : ObservableObject, ILoadOnFirstVisit
         }
         finally
         {
+            _measuring = null;
             IsWaiting = false;
             IsMeasuring = false;
         }
