@@ -448,7 +448,11 @@ public sealed class CleanerViewModel : ObservableObject
 
         // Analyze first when a chosen item has no plan yet.
         if (selected.Any(t => !t.Run.Analyzed && t.Run.SkippedBecause is null))
+        {
             await AnalyzeAsync();
+            if (_cts?.IsCancellationRequested == true)
+                return;
+        }
 
         var toClean = selected.Where(t => t.Run.Analyzed).ToList();
         var toTotal = toClean.Sum(t => t.Run.Bytes);
