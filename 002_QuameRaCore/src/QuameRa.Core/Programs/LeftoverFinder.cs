@@ -29,7 +29,8 @@ public static class LeftoverFinder
         if (!string.IsNullOrWhiteSpace(installLocation))
         {
             string location = Environment.ExpandEnvironmentVariables(installLocation.Trim().Trim('"'));
-            if (Path.IsPathFullyQualified(location) && places.AppFolders.Any(a => IsInside(Full(location), Full(a.Root))))
+            if (Path.IsPathFullyQualified(location) && places.AppFolders.Where(a => !string.IsNullOrWhiteSpace(a.Root))
+                .Any(a => IsInside(Full(location), Full(a.Root))))
             {
                 Offer(location, "Install folder");
             }
