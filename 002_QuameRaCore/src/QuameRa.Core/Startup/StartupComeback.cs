@@ -1,4 +1,5 @@
 using System.IO;
+using QuameRa.Core.Util;
 
 namespace QuameRa.Core.Startup;
 
@@ -26,6 +27,7 @@ public static class StartupComeback
             return "QuameRa couldn't tell which program this entry starts, so it can't " +
                    "say what put it back. " + TurnOffTip;
 
+        if (program.TrimStart().StartsWith('"')) program = CommandLine.Split(program).File;
         var exe = FileName(program);
         var running2 = running.ToList();
         bool WrittenAfter(RunningProgram p) =>
