@@ -52,6 +52,17 @@ public sealed class FileToolsTests : IDisposable
     }
 
     [Fact]
+    public void Duplicates_WithNamesMatched_AndSimilarSought_KeepOneGroupForEachName()
+    {
+        foreach (var name in new[] { "a/x.txt", "b/x.txt", "a/y.txt", "b/y.txt" }) Write(name, "the same words");
+
+        var results = DuplicateFinder.Search(new DuplicateSearchOptions { Folders = [_root], MatchName = true, FindSimilar = true },
+            new Progress<DuplicateProgress>(), CancellationToken.None);
+
+        Assert.Equal(["x.txt", "y.txt"], results.Identical.Select(g => Path.GetFileName(g.Files[0].Path)).Order());
+    }
+
+    [Fact]
     public void EmptyFolders_AreFound_AndProtectedOnesRefused()
     {
         Directory.CreateDirectory(Path.Combine(_root, "a"));

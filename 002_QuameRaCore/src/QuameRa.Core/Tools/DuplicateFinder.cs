@@ -224,7 +224,7 @@ public static partial class DuplicateFinder
             if (n % 20 == 0) progress.Report(new DuplicateProgress("Hashing", files.Count, n, toHash.Count));
             hashes[toHash[n]] = Hash(toHash[n], ct);
         }
-        var copies = identical.Where(g => g.Hash is not null).ToDictionary(g => g.Hash!, g => g.Files.Count);
+        var copies = identical.Where(g => g.Hash is not null).GroupBy(g => g.Hash!).ToDictionary(g => g.Key, g => g.Sum(x => x.Files.Count));
 
         var groups = new List<SimilarGroup>();
         foreach (var (members, score, pattern) in raw)
