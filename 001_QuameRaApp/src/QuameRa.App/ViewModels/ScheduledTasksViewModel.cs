@@ -1,201 +1,198 @@
-using System.ComponentModel;
-using System.IO;
+using System.Collections.ObjectModel;
 using System.Runtime.InteropServices;
-using System.Windows.Media;
-using QuameRa.Core.Util;
+using System.Windows;
+using System.Windows.Input;
+using QuameRa.Core.Tools;
 
 namespace QuameRa.App.ViewModels;
 
-/// <summary>
-/// One scheduled task. Library-agnostic: it states the handful of things that are
-/// actually known about a task and leaves the rest blank, so nothing here is guessed
-/// and nothing is invented when the task library has no answer.
-/// </summary>
-public sealed class ScheduledTaskItem : ObservableObject
+/// <summary>Backs the Scheduled Tasks tab.</summary>
+public sealed class ScheduledTasksViewModel : ObservableObject, ILoadOnFirstVisit
 {
-    private readonly dynamic _task;
-    private ImageSource? _icon;
-    private bool _enabled;
-    private string _status = "";
-    private string _nextRun = "";
-    private string _lastRun = "";
-    private bool _isChecked;
+    private ScheduledTaskItem? _selected;
+    private bool _loaded;
+    private bool _showWindowsTasks;
+    private CheckTally<ScheduledTaskItem>? _tally;
 
-    public string Command { get; private set; } = "";
-    public string Arguments { get; private set; } = "";
-    // What is being run, as stated in the task: the program named in the action,
-    // or for a COM-handler task, the component. Empty when the action names nothing.
-    public string Program { get; private set; } = "";
-    // The file the action runs, or empty if the action has none to run, as a component does.
-    public string ProgramPath { get; private set; } = "";
-    // Who published it is not something the task says - read off the program's version resource.
-    public string Publisher { get; private set; } = "";
-    public string Author { get; private set; } = "";
-    public string Description { get; private set; } = "";
-    // When it starts on its own: at sign-in or when Windows starts. Left blank if
-    // the task states no such trigger, so an unset value is never presented as a schedule.
-    public string StartsWith { get; private set; } = "";
-    public bool UsesPassword { get; private set; }
+    // Every task that was read. Items holds the ones shown after Windows' own tasks are filtered out.
+    private List<ScheduledTaskItem> _all = [];
 
-    public ScheduledTaskItem(dynamic task, string folder)
+    public ObservableCollection<ScheduledTaskItem> Items { get; } = [];
+    public IReadOnlyList<ScheduledTaskItem> Highlighted { get; set; } = [];
+
+    public ScheduledTaskItem? Selected { get => _selected; set => Set(ref _selected, value); }
+
+    /// <summary>Whether Windows' own tasks are listed.</summary>
+    public bool ShowWindowsTasks
     {
-        _task = task;
-        Name = (string)task.Name;
-        Folder = folder;
-        TaskPath = folder.TrimEnd('\\') + "\\" + Name;
-        ReadAction(task);
+        get => _showWindowsTasks;
+        set { if (Set(ref _showWindowsTasks, value)) Filter(); }
+    }
+
+    private string _summary = "";
+    public string Summary { get => _summary; private set => Set(ref _summary, value); }
+
+    public ICommand BackUpSelectedCommand { get; }
+    public ICommand DeleteSelectedCommand { get; }
+    public ICommand BackUpRowCommand { get; }
+    public ICommand DeleteRowCommand { get; }
+    public ICommand RestoreCommand { get; }
+    public ICommand OpenLocationCommand { get; }
+    public ICommand ShowProgramCommand { get; }
+    public ICommand RefreshCommand { get; }
+
+    public ICommand EnableSelectedCommand { get; }
+    public ICommand DisableSelectedCommand { get; }
+    public ICommand EnableRowCommand { get; }
+    public ICommand DisableRowCommand { get; }
+
+    public ScheduledTasksViewModel()
+    {
+        RefreshCommand = new RelayCommand(Refresh);
+        EnableSelectedCommand = new RelayCommand(
+            () => SetPicked(true),
+            () => Items.Any(i => i.IsChecked && !i.Enabled));
+        DisableSelectedCommand = new RelayCommand(
+            () => SetPicked(false),
+            () => Items.Any(i => i.IsChecked && i.Enabled));
+        EnableRowCommand = new RelayCommand(
+            () => SetRows(Highlighted.Where(i => !i.Enabled).ToList(), true),
+            () => Highlighted.Any(i => !i.Enabled));
+        DisableRowCommand = new RelayCommand(
+            () => SetRows(Highlighted.Where(i => i.Enabled).ToList(), false),
+            () => Highlighted.Any(i => i.Enabled));
+        OpenLocationCommand = new RelayCommand(() => Elevation.ShowInExplorer(Selected!.ProgramPath!), () => Selected is { HasProgram: true });
+        ShowProgramCommand = new RelayCommand<ScheduledTaskItem>(t => { if (t.HasProgram) Elevation.ShowInExplorer(t.ProgramPath!); });
+        BackUpSelectedCommand = new RelayCommand(() => BackUp(Items.Where(i => i.IsChecked).ToList()), () => Items.Any(i => i.IsChecked));
+        DeleteSelectedCommand = new RelayCommand(() => Delete(Items.Where(i => i.IsChecked).ToList()), () => Items.Any(i => i.IsChecked));
+        BackUpRowCommand = new RelayCommand(() => BackUp(Highlighted.ToList()), () => Highlighted.Count > 0);
+        DeleteRowCommand = new RelayCommand(() => Delete(Highlighted.ToList()), () => Highlighted.Count > 0);
+        RestoreCommand = new RelayCommand(OpenRestore);
+    }
+
+    public void EnsureLoaded()
+    {
+        if (_loaded) return;
+        _loaded = true;
         Refresh();
     }
 
-    // Everything known about the task, all of it already gathered, so the panel
-    // paints whole instead of filling in as the reads come back.
-    public string Details => DetailText.Lines(
-        ("Name", Name),
-        ("Folder", Folder),
-        ("Program", Program),
-        ("Runs", ProgramPath.Length > 0 ? ProgramPath : Command),
-        ("Arguments", Arguments),
-        ("Publisher", Publisher),
-        ("Author", Author),
-        ("Description", Description),
-        ("Status", Status),
-        ("Starts", StartsWith),
-        ("Next run", NextRun),
-        ("Last run", LastRun),
-        ("Sign-in", UsesPassword ? "Saved password (backup and restore may not work)" : ""));
+    private CheckTally<ScheduledTaskItem> Tally => _tally ??= new CheckTally<ScheduledTaskItem>(Items, r => r.IsChecked, nameof(ScheduledTaskItem.IsChecked), () => OnPropertyChanged(nameof(AllChecked)));
 
-    /// <summary>Whether the task starts anything of its own accord.</summary>
-    public bool RunsAtStartup => StartsWith.Length > 0;
-
-    // Every read here is an interop property that can throw when the task has
-    // nothing to offer, or for a component, or for a host the scheduler refuses;
-    // a blank detail is the right answer and the whole item must still build.
-    private void ReadAction(dynamic task)
+    public bool? AllChecked
     {
-        try
+        get => Tally.State;
+        set
         {
-            // Only the first action is read: a program's path and arguments,
-            // or a component's class id.
-            var def = task.Definition;
-            try { Author = (string)def.RegistrationInfo.Author ?? ""; }
-            catch (Exception ex) when (ScheduledTasksViewModel.IsSchedulerError(ex)) { }
-            try { Description = (string)def.RegistrationInfo.Description ?? ""; }
-            catch (Exception ex) when (ScheduledTasksViewModel.IsSchedulerError(ex)) { }
-            try { UsesPassword = ((int)def.Principal.LogonType == 1); }
-            catch (Exception ex) when (ScheduledTasksViewModel.IsSchedulerError(ex)) { }
-            foreach (var action in def.Actions)
-            {
-                int type = action.Type;
-                // 0 = run a program (Exec), 5 = a COM handler.
-                if (type == 0)
-                {
-                    // Take Path and Arguments as read, and neither on a null.
-                    Command = ((string)action.Path ?? "").Trim();
-                    Arguments = ((string)action.Arguments ?? "").Trim();
-                    ProgramPath = Command.Length == 0 ? "" : FileIcons.ProgramOf("\"" + Command.Trim('"') + "\"");
-                    break;
-                }
-                else if (type == 5)
-                {
-                    Command = "Windows component " + (string)action.ClassId;
-                    break;
-                }
-                else
-                {
-                    break;
-                }
-            }
-            // A task can be set to run more than one way - say, both at startup and
-            // on a clock. Each trigger also says whether it is switched on, and only
-            // the ones that are switched on count.
-            foreach (var trigger in def.Triggers)
-            {
-                int type = trigger.Type;
-                bool switchedOn = true;
-                try { switchedOn = (bool)trigger.Enabled; }
-                catch (Exception ex) when (ScheduledTasksViewModel.IsSchedulerError(ex)) { }
-                if (!switchedOn) continue;
-                if (type == 9) StartsWith = "At sign-in";
-                else if (type == 8 && StartsWith.Length == 0) StartsWith = "When Windows starts";
-            }
+            bool on = value != false;
+            Tally.Bulk(() => { foreach (var i in Items) i.IsChecked = on; });
         }
-        catch (Exception ex) when (ScheduledTasksViewModel.IsSchedulerError(ex)) { }
-        // Who published it comes off the program itself, where that can be read at all.
-        Program = ProgramPath.Length > 0 ? FileName(ProgramPath)
-            : Command.Length > 0 ? Path.GetFileName(Command.Trim('"')) : "";
-        if (Command.StartsWith("Windows component", StringComparison.Ordinal)) Program = "Windows component";
-    }
-
-    /// <summary>What the program calls itself: its file description, else its product name, else its file name.</summary>
-    private string FileName(string path)
-    {
-        try
-        {
-            var info = System.Diagnostics.FileVersionInfo.GetVersionInfo(path);
-            Publisher = info.CompanyName?.Trim() ?? "";
-            string? description = info.FileDescription?.Trim();
-            if (!string.IsNullOrEmpty(description)) return description;
-            if (!string.IsNullOrWhiteSpace(info.ProductName)) return info.ProductName.Trim();
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException) { }
-        return Path.GetFileName(path);
-    }
-
-    public ImageSource? Icon
-    {
-        get => _icon;
-        set { if (Set(ref _icon, value)) OnPropertyChanged(nameof(NoIcon)); }
-    }
-    public bool NoIcon => _icon == null;
-    public bool HasProgram => ProgramPath.Length > 0;
-    public bool NoProgram => !HasProgram;
-    // Microsoft's own tasks, the ones in its folder.
-    public bool IsWindowsTask => Folder.StartsWith("\\Microsoft", StringComparison.OrdinalIgnoreCase);
-    public string Name { get; }
-    public string Folder { get; }
-    public string TaskPath { get; }
-    public bool IsChecked
-        { get => _isChecked; set => Set(ref _isChecked, value); }
-
-    public bool Enabled
-    {
-        get => _enabled;
-        set { if (!TrySetEnabled(value)) Elevation.OfferRestart("Changing this task needs administrator rights."); }
-    }
-
-    public string Status { get => _status; private set => Set(ref _status, value); }
-    public string NextRun { get => _nextRun; private set => Set(ref _nextRun, value); }
-    public string LastRun { get => _lastRun; private set => Set(ref _lastRun, value); }
-    // The task's own definition, as Task Scheduler names it in the file it exports for it.
-    public string? ReadXml() => (string)_task.Xml;
-
-    /// <summary>Switches the task on or off, saying whether it went through.</summary>
-    public bool TrySetEnabled(bool value)
-    {
-        if (value == _enabled) return true;
-        try { _task.Enabled = value; return true; }
-        catch (Exception ex) when (ScheduledTasksViewModel.IsSchedulerError(ex)) { return false; }
-        finally { Refresh(); OnPropertyChanged(nameof(Enabled)); }
     }
 
     private void Refresh()
     {
-        // A task that has never fired reports 30 Dec 1899 rather than saying so.
-        string When(DateTime t, string none) => t.Year < 2000 ? none : t.ToString("g");
-        try
+        try { _all = ScheduledTaskTools.ReadAll(); }
+        catch (Exception e) when (IsSchedulerError(e))
         {
-            _enabled = (bool)_task.Enabled;
-            Status = ((int)_task.State) switch
-            {
-                1 => "Disabled", 2 => "Queued", 3 => "Ready", 4 => "Running", _ => "Unknown"
-            };
-            NextRun = _enabled ? When((DateTime)_task.NextRunTime, "Not scheduled") : "";
-            LastRun = When((DateTime)_task.LastRunTime, "Never");
+            // Task Scheduler can fail in several ways; show a message instead of taking the tab down.
+            _all = [];
+            Summary = "Scheduled tasks couldn't be read on this PC.";
+            Filter(keepSummary: true);
+            return;
         }
-        catch (Exception ex) when (ScheduledTasksViewModel.IsSchedulerError(ex))
+        Filter();
+    }
+
+    /// <summary>Exceptions that mean Task Scheduler couldn't be read.</summary>
+    internal static bool IsSchedulerError(Exception e) => e is COMException or UnauthorizedAccessException or InvalidCastException
+        or NotImplementedException or NotSupportedException or ArgumentException or Microsoft.CSharp.RuntimeBinder.RuntimeBinderException;
+
+    private void Filter(bool keepSummary = false)
+    {
+        Items.Clear();
+        foreach (var t in _all.Where(t => ShowWindowsTasks || !t.IsWindowsTask))
+            Items.Add(t);
+
+        OnPropertyChanged(nameof(AllChecked));
+        FileIcons.LoadInto(Items.Where(i => i.NoIcon && i.HasProgram).ToList(), i => i.ProgramPath!, (i, icon) => i.Icon = icon);
+
+        // Keeps an error message already shown in the summary.
+        if (keepSummary) return;
+
+        int hidden = _all.Count - Items.Count;
+        Summary = Items.Count == 0 && hidden == 0 ? "No scheduled tasks found."
+            : $"{Items.Count} task(s) shown" + (hidden > 0 ? $"; {hidden} Windows task(s) hidden." : ".")
+                + " Turning a task off is reversible. Deleted tasks are backed up first and can be put back with Restore.";
+    }
+
+    private void SetPicked(bool enabled) => SetRows(Items.Where(i => i.IsChecked).ToList(), enabled);
+
+    private static void SetRows(List<ScheduledTaskItem> items, bool enabled)
+    {
+        int failed = items.Count(i => !i.TrySetEnabled(enabled));
+        if (failed > 0)
+            Elevation.OfferRestart($"{failed} task(s) need administrator rights to change.");
+    }
+
+    private void BackUp(List<ScheduledTaskItem> items)
+    {
+        if (items.Count == 0) return;
+
+        if (PasswordNote(items) is { } note)
         {
-            // The run times are left as they were last read.
-            Status = "Unknown";
+            if (!Dialogs.Warn(note + " Back them up anyway?", "Password-Protected Tasks",
+                "Windows never gives out a task's saved password, so backing up a password-protected task may fail, and it may not be possible to restore it from the backup. QuameRa can't put these back itself; Task Scheduler's Import Task can, if you type the account's password again."))
+                return;
         }
+
+        var failures = items.Select(i => (Item: i, Error: ScheduledTaskTools.BackUp(i, "Backed Up")))
+            .Where(r => r.Error != null).Select(r => $"{r.Item.Name}: {r.Error}").ToList();
+
+        if (failures.Count > 0)
+            Dialogs.Error($"{failures.Count} of {items.Count} task(s) couldn't be backed up:\n\n" + string.Join("\n", failures));
+        else
+            Dialogs.Info((items.Count == 1 ? $"'{items[0].Name}' is" : $"All {items.Count} tasks are") + " backed up in Backups\\Scheduled Tasks. Restore puts a task back from there.", "Back Up");
+    }
+
+    private void Delete(List<ScheduledTaskItem> items)
+    {
+        if (items.Count == 0) return;
+
+        int windows = items.Count(i => i.IsWindowsTask);
+        string plural = items.Count == 1 ? $"the task '{items[0].Name}'" : $"{items.Count} tasks";
+        string body = $"Delete {plural}? Each one is backed up to Backups\\Scheduled Tasks first, so Restore can put it back. If you only want it to stop running, turning it off is simpler.";
+
+        string title = "Delete Tasks";
+        string? warning = windows == 0 ? null : (windows == 1 && items.Count == 1 ? "This is one of Windows' own tasks." : $"{windows} of these are Windows' own tasks.") +
+            " Deleting them can stop Windows features like updates, backups or maintenance from working.";
+
+        string? passwords = PasswordNote(items);
+        warning = Join(warning, passwords == null ? null :
+            passwords + " Windows never gives out a task's saved password, so backing up a password-protected task may fail, and it may not be possible to restore it from the backup. QuameRa can't put these back itself; Task Scheduler's Import Task can, if you type the account's password again.");
+
+        if (!Dialogs.Warn(body, title, warning)) return;
+
+        var failures = new List<string>();
+        foreach (var i in items)
+            if (ScheduledTaskTools.Delete(i) is { } error) failures.Add($"{i.Name}: {error}");
+
+        Refresh();
+        if (failures.Count > 0)
+            Dialogs.Error($"{failures.Count} of {items.Count} task(s) weren't deleted:\n\n" + string.Join("\n", failures));
+    }
+
+    /// <summary>What's said about a task's saved password, if it has one</summary>
+    private static string? PasswordNote(List<ScheduledTaskItem> items)
+    {
+        int protectedCount = items.Count(i => i.UsesPassword);
+        return protectedCount == 0 ? null : protectedCount == 1 && items.Count == 1 ? "This task is password-protected." : $"{protectedCount} of these tasks are password-protected.";
+    }
+
+    private static string? Join(string? first, string? second) => first is null ? second : second is null ? first : first + "\n\n" + second;
+
+    private void OpenRestore()
+    {
+        if (ScheduledTaskRestoreWindow.Show(Application.Current.MainWindow, _all))
+            Refresh();
     }
 }
