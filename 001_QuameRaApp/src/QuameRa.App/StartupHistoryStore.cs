@@ -85,7 +85,7 @@ public static class StartupHistoryStore
         });
     }
 
-    /// <summary>Says what most likely put each returned entry back (KEC-20), from the programs running
+    /// <summary>Says what most likely put each returned entry back, from the programs running
     /// now. Reading the process table needs no elevation.</summary>
     static void ExplainReturns(List<(StartupItem Item, StartupRecord Record)> returned)
     {
@@ -136,7 +136,7 @@ public static class StartupHistoryStore
     }
 
     /// <summary>
-    /// KEC-7 - copies a Startup-folder entry's file into <see cref="Folder"/>, so a removed shortcut can
+    /// Copies a Startup-folder entry's file into <see cref="Folder"/>, so a removed shortcut can
     /// be put back. Returns the copy's name, for the record's <see cref="StartupRecord.ShortcutCopy"/>, or
     /// null when there's no file to keep or it's larger than 10 MB: anything bigger isn't a shortcut,
     /// and we don't fill the user's disk copying it.
@@ -252,7 +252,7 @@ public static class StartupHistoryStore
 
     /// <summary>Drops entries, then saves.
     /// <para>
-    /// A kept shortcut copy (KEC-7) is deleted only once nothing left in the catalogue refers to it.
+    /// A kept shortcut copy is deleted only once nothing left in the catalogue refers to it.
     /// </para></summary>
     public static void Forget(IEnumerable<StartupRecord> records)
     {
