@@ -78,9 +78,9 @@ public static class DiskAnalyzer
         if (NtfsFileTable.TryScanDrive(top, largestCount, largest, progress, ct)) return;
 
         var subfolders = new List<DiskNode>();
-        var top10 = new TopFiles(largestCount);
-        ReadFolder(top, subfolders, top10, progress, ct);
-        largest.Add(top10.List());
+        var topFiles = new TopFiles(largestCount);
+        ReadFolder(top, subfolders, topFiles, progress, ct);
+        largest.Add(topFiles.List());
 
         Parallel.ForEach(subfolders, new ParallelOptions
         {

@@ -32,15 +32,15 @@ public static class DiskGuard
         // Disk -> the drive that holds it, so that drive's own disk can say it keeps it. Every disk the
         // kept drive spans, since a redundant drive has several.
         var heldBy = new Dictionary<int, string>();
-        foreach (var kept_ in kept)
+        foreach (var keptDrive in kept)
         {
-            var over = DisksUnder(kept_.Root, volumes, disksOf);
+            var over = DisksUnder(keptDrive.Root, volumes, disksOf);
             if (over.Count == 0)
             {
-                uncertain ??= CouldNotPlace(kept_.Holds);
+                uncertain ??= CouldNotPlace(keptDrive.Holds);
                 continue;
             }
-            foreach (var number in over) heldBy.TryAdd(number, kept_.Reason);
+            foreach (var number in over) heldBy.TryAdd(number, keptDrive.Reason);
         }
 
         var result = new List<WipeDisk>();

@@ -65,7 +65,7 @@ public sealed class DiskNode
     public FileKind MainKind => MainOf(KindBytes);
     internal static FileKind MainOf(long[] bytes)
     {
-        var largest = 3;
+        var largest = (int)FileKind.Other;
         for (var i = 0; i < bytes.Length; i++)
             if (bytes[i] > bytes[largest]) largest = i;
         return (FileKind)largest;

@@ -117,9 +117,9 @@ internal static class NtfsFileTable
         ReadExactly(handle, sector, 0);
         if (Encoding.ASCII.GetString(sector, 3, 8) != "NTFS    ") return null;                 // not NTFS
         int sectorSize = BinaryPrimitives.ReadUInt16LittleEndian(sector.AsSpan(11));
-        int clusters = sector[13];
+        int sectorsPerCluster = sector[13];
         if (sectorSize is not (512 or 1024 or 2048 or 4096)) return null;
-        long cluster = clusters <= 128 ? (long)sectorSize * clusters : 1L << (256 - clusters);
+        long cluster = sectorsPerCluster <= 128 ? (long)sectorSize * sectorsPerCluster : 1L << (256 - sectorsPerCluster);
         if (cluster < sectorSize || cluster > 2 * 1024 * 1024 || (cluster & (cluster - 1)) != 0) return null;
         long mft = BinaryPrimitives.ReadInt64LittleEndian(sector.AsSpan(48));
         int raw = (sbyte)sector[64];
@@ -209,12 +209,12 @@ internal static class NtfsFileTable
         List<(uint Type, int At, int Length)> attributes = [];
         int at = BinaryPrimitives.ReadUInt16LittleEndian(r[20..]);
         int used = (int)Math.Min(BinaryPrimitives.ReadUInt32LittleEndian(r[24..]), (uint)r.Length);
-        while (at + FirstUserRecord <= used)
+        while (at + 16 <= used)
         {
             uint type = BinaryPrimitives.ReadUInt32LittleEndian(r[at..]);
             if (type == 0xFFFFFFFF) break;                   // end of attributes
             int length = (int)BinaryPrimitives.ReadUInt32LittleEndian(r[(at + 4)..]);
-            if (length < FirstUserRecord || at + length > used) break;
+            if (length < 16 || at + length > used) break;
             attributes.Add((type, at, length));
             at += length;
         }
@@ -225,7 +225,7 @@ internal static class NtfsFileTable
     private static ReadOnlySpan<byte> Value(ReadOnlySpan<byte> a)
     {
         if (a[8] != 0 || a.Length < 24) return [];
-        int length = (int)BinaryPrimitives.ReadUInt32LittleEndian(a[FirstUserRecord..]), offset = BinaryPrimitives.ReadUInt16LittleEndian(a[20..]);
+        int length = (int)BinaryPrimitives.ReadUInt32LittleEndian(a[16..]), offset = BinaryPrimitives.ReadUInt16LittleEndian(a[20..]);
         if ((long)offset + length > a.Length) return [];
         return a.Slice(offset, length);
     }
@@ -253,14 +253,14 @@ internal static class NtfsFileTable
                     var name = Value(a);
                     if (name.Length >= 66)
                     {
-                        int length2 = name[64], space = name[65];
-                        if (space != 2 && 66 + length2 * 2 <= name.Length)
+                        int nameLength = name[64], nameSpace = name[65];
+                        if (nameSpace != 2 && 66 + nameLength * 2 <= name.Length)
                         {
-                            int rank = space is 1 or 3 ? 2 : 1;          // long name outranks the short DOS name
+                            int rank = nameSpace is 1 or 3 ? 2 : 1;          // long name outranks the short DOS name
                             if (rank > best)
                             {
                                 best = rank;
-                                entry.Name = Encoding.Unicode.GetString(name.Slice(66, length2 * 2));
+                                entry.Name = Encoding.Unicode.GetString(name.Slice(66, nameLength * 2));
                                 entry.Parent = BinaryPrimitives.ReadInt64LittleEndian(name) & RecordMask;
                             }
                         }
@@ -297,7 +297,7 @@ internal static class NtfsFileTable
     }
 
     /// <summary>The rest of the $MFT's data runs: record zero's $ATTRIBUTE_LIST names the records holding the later $DATA extents, each by its starting VCN. Those records are read through the runs known so far, in VCN order, and their runs added.</summary>
-    private static bool MoreMftRuns(ReadOnlySpan<byte> rec0, Runs mft, int rs, List<(long Vcn, long Lcn, long Count)> runs)
+    private static bool MoreMftRuns(ReadOnlySpan<byte> rec0, Runs mft, int recordSize, List<(long Vcn, long Lcn, long Count)> runs)
     {
         // Every $DATA extent the list places outside record zero, by its starting VCN and the record that holds it.
         List<(long Vcn, long Reference)> listings = [];
@@ -308,32 +308,32 @@ internal static class NtfsFileTable
             if (payload.IsEmpty) return false;
             for (int offset = 0; offset + 26 <= payload.Length;)    // the fixed portion of every entry is 26 bytes; a name may follow
             {
-                uint entry = BinaryPrimitives.ReadUInt32LittleEndian(payload[offset..]);
+                uint entryType = BinaryPrimitives.ReadUInt32LittleEndian(payload[offset..]);
                 int entryLength = BinaryPrimitives.ReadUInt16LittleEndian(payload[(offset + 4)..]);
                 if (entryLength < 26 || offset + entryLength > payload.Length) return false;
                 long start = BinaryPrimitives.ReadInt64LittleEndian(payload[(offset + 8)..]);
-                long reference = BinaryPrimitives.ReadInt64LittleEndian(payload[(offset + FirstUserRecord)..]) & RecordMask;    // zero for an attribute still housed in record zero, already placed by the first pass
-                if (entry == 0x80 && payload[offset + 6] == 0 && reference != 0) listings.Add((start, reference));
+                long reference = BinaryPrimitives.ReadInt64LittleEndian(payload[(offset + 16)..]) & RecordMask;    // zero for an attribute still housed in record zero, already placed by the first pass
+                if (entryType == 0x80 && payload[offset + 6] == 0 && reference != 0) listings.Add((start, reference));
                 offset += entryLength;
             }
         }
         // Each record is read through the runs known so far, since a record can sit in a run only just discovered.
-        byte[] stage = new byte[Math.Max(rs, mft.ClusterSize) + mft.ClusterSize];
+        byte[] stage = new byte[Math.Max(recordSize, mft.ClusterSize) + mft.ClusterSize];
         foreach (var (vcn, reference) in listings.OrderBy(p => p.Vcn))
         {
-            long start = reference * rs;
+            long start = reference * recordSize;
             long begin = start / mft.ClusterSize * mft.ClusterSize;
-            long last = (start + rs - begin + mft.ClusterSize - 1) / mft.ClusterSize * mft.ClusterSize;
+            long last = (start + recordSize - begin + mft.ClusterSize - 1) / mft.ClusterSize * mft.ClusterSize;
             if (!mft.Covers(begin + last)) return false;                  // a reference outside the mapped table is left to the walk
             mft.Read(begin, stage.AsSpan(0, (int)last));
-            Span<byte> r = stage.AsSpan((int)(start - begin), rs);
+            Span<byte> r = stage.AsSpan((int)(start - begin), recordSize);
             if (!Fixup(r)) return false;
             bool done = false;
             foreach (var (type, at, attributeLength) in AttributesOf(r))
             {
                 var a = r.Slice(at, attributeLength);
                 if (type != 0x80 || a[9] != 0 || a[8] == 0) continue;
-                if (BinaryPrimitives.ReadInt64LittleEndian(a[FirstUserRecord..]) != vcn) continue;
+                if (BinaryPrimitives.ReadInt64LittleEndian(a[16..]) != vcn) continue;
                 if (!DecodeRuns(a, vcn, runs)) return false;
                 done = true;
             }

@@ -197,8 +197,7 @@ public static partial class DriveDetails
         }
         if (report.TemperatureC is { } temp)
         {
-            var word = temp == 1 ? " °C" : " °C";
-            health.Add(new DriveDetailLine("Temperature", $"{temp}{word}" +
+            health.Add(new DriveDetailLine("Temperature", $"{temp} °C" +
                 (report.TemperatureMaxC is { } max && max > temp ? $" (highest {max} °C)" : "")));
         }
         if (report.WearPercent is { } wear)
@@ -237,22 +236,22 @@ public static partial class DriveDetails
         sections.Add(new DriveDetailSection("Health", health, healthNote));
 
         // --- event log ----------------------------------------------------------
-        var events2 = new List<DriveDetailLine>();
+        var eventLines = new List<DriveDetailLine>();
         if (info.Events is { } windowEvents)
         {
             foreach (var group in windowEvents)
             {
-                events2.Add(new DriveDetailLine($"{group.Source} {group.EventId}",
+                eventLines.Add(new DriveDetailLine($"{group.Source} {group.EventId}",
                     $"{group.Count}× (last {group.LastText}): {group.Meaning}"));
             }
             if (windowEvents.Count == 0)
             {
-                events2.Add(new DriveDetailLine("Errors", "None"));
+                eventLines.Add(new DriveDetailLine("Errors", "None"));
             }
         }
         sections.Add(new DriveDetailSection(
-            $"Disk Errors Windows Logged (Last {30} Days)",
-            events2,
+            $"Disk Errors Windows Logged (Last {DriveHealthCheck.EventDays} Days)",
+            eventLines,
             info.Events is null ? "The System log couldn't be read." : null));
 
         return sections;
@@ -262,8 +261,8 @@ public static partial class DriveDetails
         {
             string[] counts =
             [
-                uncorrected is { } buc ? N(buc) + " uncorrected" : null!,
-                corrected is { } bc ? N(bc) + " corrected" : null!,
+                uncorrected is { } uncorrectedCount ? N(uncorrectedCount) + " uncorrected" : null!,
+                corrected is { } correctedCount ? N(correctedCount) + " corrected" : null!,
             ];
             return string.Join(", ", counts.Where(c => c is not null));
         }
@@ -358,7 +357,7 @@ public static partial class DriveDetails
             report = new DriveHealthReport();
         }
         // The disk errors Windows logged about this drive.
-        var events = IntegrityCheck.QueryEvents(IntegrityCheck.DriveEventQueryArgs(30));
+        var events = IntegrityCheck.QueryEvents(IntegrityCheck.DriveEventQueryArgs(DriveHealthCheck.EventDays));
 
         return new DriveDetailsInfo(disk)
         {

@@ -164,7 +164,7 @@ public static class DriveHealthCheck
         WipeReadBack? readBack)
     {
         // The word a count of more than one asks for, so "1 sectors" doesn't turn up.
-        static string Plural(long at, string one, string many) => at == 1 ? one : many;
+        static string Plural(long count, string one, string many) => count == 1 ? one : many;
 
         var bad = new List<string>();
         var worn = new List<string>();
@@ -348,9 +348,9 @@ public static class DriveHealthCheck
             facts.Add($"Pending Sectors: {waiting:N0}");
         }
 
-        if (report.OfflineUncorrectable is { } gave)
+        if (report.OfflineUncorrectable is { } uncorrectable)
         {
-            facts.Add($"Uncorrectable Sectors: {gave:N0}");
+            facts.Add($"Uncorrectable Sectors: {uncorrectable:N0}");
         }
 
         facts.Add($"Logged Errors ({EventDays} Days): {events.Sum(e => e.Count)}");

@@ -12,18 +12,18 @@ public static class DriverCleaner
 
     private static readonly HashSet<string> GraphicsClasses = new(StringComparer.OrdinalIgnoreCase)
     {
-        "{4d36e968-e325-11ce-bfc1-08002be10318}",   // Display
-        "{4d36e96c-e325-11ce-bfc1-08002be10318}",   // MEDIA
-        "{5c4c3332-344d-483c-8739-259e934c9cc8}",   // SoftwareComponent
-        "{e2f84ce7-8efa-411c-aa69-97454ca4cb57}",   // Extension
+        DisplayClass,
+        MediaClass,
+        SoftwareComponentClass,
+        ExtensionClass,
     };
 
     private static readonly HashSet<string> AudioClasses = new(StringComparer.OrdinalIgnoreCase)
     {
-        "{4d36e96c-e325-11ce-bfc1-08002be10318}",   // MEDIA
-        "{5c4c3332-344d-483c-8739-259e934c9cc8}",   // SoftwareComponent
-        "{e2f84ce7-8efa-411c-aa69-97454ca4cb57}",   // Extension
-        "{5989fce8-9cd0-467d-8a6a-5419e31529d4}",   // AudioProcessingObject
+        MediaClass,
+        SoftwareComponentClass,
+        ExtensionClass,
+        AudioProcessingObjectClass,
     };
 
     private static readonly Dictionary<DriverVendor, (Regex on, Regex off)> Words = new()

@@ -157,8 +157,8 @@ public static class ExtensionControl
         if (key == null) return false;
         try
         {
-            using var p = Registry.CurrentUser.OpenSubKey(key);
-            return IsMarkedRemoved(p?.GetValue(SettingsName) as string, id);
+            using var policy = Registry.CurrentUser.OpenSubKey(key);
+            return IsMarkedRemoved(policy?.GetValue(SettingsName) as string, id);
         }
         catch (Exception ex) when (ex is UnauthorizedAccessException or System.Security.SecurityException or IOException)
         {
@@ -261,10 +261,10 @@ public static class ExtensionControl
         // still holds anything. A key that isn't there is passed over.
         for (var parent = key; parent.Count(c => c == '\\') >= 2; parent = parent[..parent.LastIndexOf('\\')])
         {
-            using (var sort = Registry.CurrentUser.OpenSubKey(parent))
+            using (var subKey = Registry.CurrentUser.OpenSubKey(parent))
             {
-                if (sort == null) continue;
-                if (sort.ValueCount > 0 || sort.SubKeyCount > 0) return;
+                if (subKey == null) continue;
+                if (subKey.ValueCount > 0 || subKey.SubKeyCount > 0) return;
             }
             Registry.CurrentUser.DeleteSubKey(parent, throwOnMissingSubKey: false);
         }

@@ -71,8 +71,8 @@ public static class FreeSpaceWiper
                 var toFill = limitBytes ?? Math.Max(freeBytes(), 1);
                 long written = 0;
                 var chunk = new byte[ChunkSize];
-                var method = schedule[pass - 1];
-                if (!method.IsRandom) Array.Fill(chunk, method.Fill!.Value);
+                var wipePass = schedule[pass - 1];
+                if (!wipePass.IsRandom) Array.Fill(chunk, wipePass.Fill!.Value);
 
                 var index = 0;
                 var full = false;
@@ -88,7 +88,7 @@ public static class FreeSpaceWiper
                         while (inFile < FillerFileSize && written < toFill)
                         {
                             ct.ThrowIfCancellationRequested();
-                            if (method.IsRandom) RandomNumberGenerator.Fill(chunk);
+                            if (wipePass.IsRandom) RandomNumberGenerator.Fill(chunk);
                             var size = (int)Math.Min(chunk.Length, Math.Min(FillerFileSize - inFile, toFill - written));
                             stream.Write(chunk, 0, size);
                             inFile += size;

@@ -321,7 +321,7 @@ public static partial class IntegrityCheck
         foreach (var d in disks.OrderBy(d => int.TryParse(SystemDetails.Text(d, "DeviceId"), out var v) ? v : int.MaxValue))
         {
             var id = SystemDetails.Text(d, "DeviceId") ?? "?";
-            var r = readings.TryGetValue(id, out var red) ? red : null;
+            var r = readings.TryGetValue(id, out var reading) ? reading : null;
             // Some disks supply no reliability figures at all.
             var temp = r is null ? null : SystemDetails.Number(r, "Temperature") is > 0 and < 150 ? (int?)SystemDetails.Number(r, "Temperature") : null;
             var wear = r is null ? null : SystemDetails.Number(r, "Wear") is >= 0 and <= 100 ? (int?)SystemDetails.Number(r, "Wear") : null;
@@ -360,7 +360,7 @@ public static partial class IntegrityCheck
     /// <summary>What kind of thing a Storage row is, joining its media type and bus type into the names a person has for a device.</summary>
     public static string TypeName(long? mediaType, long? busType)
     {
-        if (busType is 7 or 12 or 13 or 17) return busType == 17 ? "NVMe SSD" : "Flash Drive";
+        if (busType is DriveMedia.BusUsb or DriveMedia.BusSd or DriveMedia.BusMmc or DriveMedia.BusNvme) return busType == DriveMedia.BusNvme ? "NVMe SSD" : "Flash Drive";
         return mediaType switch { 3 => "Hard Drive", 4 => "SSD", _ => "Unknown" };
     }
 
