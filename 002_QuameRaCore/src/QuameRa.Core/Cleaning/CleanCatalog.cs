@@ -435,11 +435,11 @@ public static class CleanCatalog
     {
         var temp = Path.GetTempPath().TrimEnd('\\');
         var last = Path.GetFileName(temp);
-        var inUsers = last.Equals("Temp", StringComparison.OrdinalIgnoreCase)
+        var looksLikeTemp = last.Equals("Temp", StringComparison.OrdinalIgnoreCase)
             || last.Equals("Tmp", StringComparison.OrdinalIgnoreCase)
             || (int.TryParse(last, out _)
                 && Path.GetFileName(Path.GetDirectoryName(temp) ?? "").Equals("Temp", StringComparison.OrdinalIgnoreCase));
-        return inUsers ? [new CleanRule(temp, "*", true, minAge)] : [];
+        return looksLikeTemp ? [new CleanRule(temp, "*", true, minAge)] : [];
     }
 
     private static IReadOnlyList<string> SafeDirectories(string root)

@@ -193,8 +193,8 @@ public static class RegistryScanner
     {
         foreach (var (hive, view, root) in ClassesRoots(@"CLSID"))
         {
-            using var ibase = RegistryKey.OpenBaseKey(hive, view);
-            using var clsid = Open(ibase, root);
+            using var baseKey = RegistryKey.OpenBaseKey(hive, view);
+            using var clsid = Open(baseKey, root);
             if (clsid == null) continue;
             foreach (var sub in clsid.GetSubKeyNames())
             {
@@ -232,10 +232,10 @@ public static class RegistryScanner
     // An entry in the Open With list whose open command points at a program that is gone.
     private static void ScanApplications(List<RegistryIssue> issues)
     {
-        foreach (var (hive, view, root) in ClassesRoots(CatApplications))
+        foreach (var (hive, view, root) in ClassesRoots("Applications"))
         {
-            using var ibase = RegistryKey.OpenBaseKey(hive, view);
-            using var apps = Open(ibase, root);
+            using var baseKey = RegistryKey.OpenBaseKey(hive, view);
+            using var apps = Open(baseKey, root);
             if (apps == null) continue;
             foreach (var sub in apps.GetSubKeyNames())
             {
@@ -259,8 +259,8 @@ public static class RegistryScanner
         var fonts = Path.Combine(WindowsFolder, "Fonts");
         foreach (var hive in new[] { RegistryHive.LocalMachine, RegistryHive.CurrentUser })
         {
-            using var ibase = RegistryKey.OpenBaseKey(hive, RegistryView.Registry64);
-            using var key = Open(ibase, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Fonts");
+            using var baseKey = RegistryKey.OpenBaseKey(hive, RegistryView.Registry64);
+            using var key = Open(baseKey, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Fonts");
             if (key == null) continue;
             foreach (var name in key.GetValueNames())
             {
@@ -284,8 +284,8 @@ public static class RegistryScanner
         foreach (var (hive, view) in SoftwareViews)
         foreach (var root in new[] { @"SOFTWARE\Microsoft\Windows\Help", @"SOFTWARE\Microsoft\Windows\HTML Help" })
         {
-            using var ibase = RegistryKey.OpenBaseKey(hive, view);
-            using var key = Open(ibase, root);
+            using var baseKey = RegistryKey.OpenBaseKey(hive, view);
+            using var key = Open(baseKey, root);
             if (key == null) continue;
             foreach (var name in key.GetValueNames())
             {
@@ -305,8 +305,8 @@ public static class RegistryScanner
     // An Installer Folders entry for a folder that no longer exists.
     private static void ScanInstallerFolders(List<RegistryIssue> issues)
     {
-        using var ibase = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-        using var folders = Open(ibase, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\Folders");
+        using var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+        using var folders = Open(baseKey, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\Folders");
         if (folders == null) return;
         foreach (var name in folders.GetValueNames())
         {
@@ -327,8 +327,8 @@ public static class RegistryScanner
     // the entry.
     private static void ScanSounds(List<RegistryIssue> issues)
     {
-        using var ibase = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64);
-        using var apps = Open(ibase, @"AppEvents\Schemes\Apps");
+        using var baseKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64);
+        using var apps = Open(baseKey, @"AppEvents\Schemes\Apps");
         if (apps == null) return;
         foreach (var scheme in apps.GetSubKeyNames())
         {
@@ -363,8 +363,8 @@ public static class RegistryScanner
         var user = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
         var common = Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms);
         if (string.IsNullOrEmpty(user) || string.IsNullOrEmpty(common)) return;
-        using var ibase = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64);
-        using var order = Open(ibase, @"Software\Microsoft\Windows\CurrentVersion\Explorer\MenuOrder\Start Menu2\Programs");
+        using var baseKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64);
+        using var order = Open(baseKey, @"Software\Microsoft\Windows\CurrentVersion\Explorer\MenuOrder\Start Menu2\Programs");
         if (order == null) return;
         foreach (var name in order.GetSubKeyNames())
         {
@@ -387,8 +387,8 @@ public static class RegistryScanner
     {
         foreach (var (hive, view, root) in ClassesRoots("TypeLib"))
         {
-            using var ibase = RegistryKey.OpenBaseKey(hive, view);
-            using var libs = Open(ibase, root);
+            using var baseKey = RegistryKey.OpenBaseKey(hive, view);
+            using var libs = Open(baseKey, root);
             if (libs == null) continue;
             foreach (var sub in libs.GetSubKeyNames())
             {
@@ -402,14 +402,14 @@ public static class RegistryScanner
                     // value is the file. Any file still there keeps the type library alive, so it
                     // only counts as gone when every one of them is missing.
                     var paths = new List<string>();
-                    foreach (var guid in version.GetSubKeyNames().Where(n => n.All(char.IsAsciiHexDigit)))
+                    foreach (var lcid in version.GetSubKeyNames().Where(n => n.All(char.IsAsciiHexDigit)))
                     {
-                        using var guidKey = Open(version, guid);
-                        if (guidKey == null) continue;
-                        foreach (var loc in guidKey.GetSubKeyNames())
+                        using var lcidKey = Open(version, lcid);
+                        if (lcidKey == null) continue;
+                        foreach (var platform in lcidKey.GetSubKeyNames())
                         {
-                            using var locKey = Open(guidKey, loc);
-                            paths.Add(RegistryPaths.TypeLibFile(DefaultValue(locKey)));
+                            using var platformKey = Open(lcidKey, platform);
+                            paths.Add(RegistryPaths.TypeLibFile(DefaultValue(platformKey)));
                         }
                     }
                     if (paths.Count == 0 || !paths.All(MissingOutsideWindows)) continue;
@@ -457,8 +457,8 @@ public static class RegistryScanner
     // A service that runs a program (its Type says so) but whose program is gone.
     private static void ScanServices(List<RegistryIssue> issues)
     {
-        using var ibase = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-        using var services = Open(ibase, @"SYSTEM\CurrentControlSet\Services");
+        using var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+        using var services = Open(baseKey, @"SYSTEM\CurrentControlSet\Services");
         if (services == null) return;
         foreach (var name in services.GetSubKeyNames())
         {
@@ -509,8 +509,8 @@ public static class RegistryScanner
     {
         foreach (var (hive, view) in SoftwareViews)
         {
-            using var ibase = RegistryKey.OpenBaseKey(hive, view);
-            using var paths = ibase.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths");
+            using var baseKey = RegistryKey.OpenBaseKey(hive, view);
+            using var paths = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths");
             if (paths == null) continue;
             foreach (var name in paths.GetSubKeyNames())
             {
@@ -535,8 +535,8 @@ public static class RegistryScanner
     {
         foreach (var (hive, view) in SoftwareViews)
         {
-            using var ibase = RegistryKey.OpenBaseKey(hive, view);
-            using var run = ibase.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run");
+            using var baseKey = RegistryKey.OpenBaseKey(hive, view);
+            using var run = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run");
             if (run == null) continue;
             foreach (var name in run.GetValueNames())
             {
@@ -561,8 +561,8 @@ public static class RegistryScanner
     {
         foreach (var (hive, view) in SoftwareViews)
         {
-            using var ibase = RegistryKey.OpenBaseKey(hive, view);
-            using var uninstall = ibase.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall");
+            using var baseKey = RegistryKey.OpenBaseKey(hive, view);
+            using var uninstall = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall");
             if (uninstall == null) continue;
             foreach (var name in uninstall.GetSubKeyNames())
             {
@@ -593,8 +593,8 @@ public static class RegistryScanner
     // suffix ("C:\x\y.exe.FriendlyAppName").
     private static void ScanMuiCache(List<RegistryIssue> issues)
     {
-        using var ibase = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64);
-        using var cache = ibase.OpenSubKey(@"Software\Classes\Local Settings\Software\Microsoft\Windows\Shell\MuiCache");
+        using var baseKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64);
+        using var cache = baseKey.OpenSubKey(@"Software\Classes\Local Settings\Software\Microsoft\Windows\Shell\MuiCache");
         if (cache == null) return;
         foreach (var muiName in cache.GetValueNames())
         {

@@ -29,14 +29,14 @@ public static class StartupComeback
 
         if (program.TrimStart().StartsWith('"')) program = CommandLine.Split(program).File;
         var exe = FileName(program);
-        var running2 = running.ToList();
+        var runningPrograms = running.ToList();
         bool WrittenAfter(RunningProgram p) =>
             writtenAt is null || p.Started is null || p.Started <= writtenAt;
 
         // The program itself running is the most common cause: many programs write their own
         // startup entry every time they run, so turning Start with Windows off in their settings
         // is what makes it stick. It is judged by the program's name.
-        var itself = running2
+        var itself = runningPrograms
             .Where(p => SameName(p.Name, exe) && WrittenAfter(p))
             .OrderBy(p => p.Started ?? DateTime.MaxValue)
             .FirstOrDefault();
@@ -65,7 +65,7 @@ public static class StartupComeback
 
         // Windows' own folder is not evidence: programs running from there are Windows' components.
         var eligible = windows.Length > 0 && InFolder(program, windows, true) ? null
-            : running2
+            : runningPrograms
                 .Where(p => p.Path is not null && !SameName(p.Name, exe) && WrittenAfter(p)
                     && (InFolder(p.Path, from) || InFolder(p.Path, parent, deep: false)))
                 .OrderBy(p => p.Started ?? DateTime.MaxValue)
