@@ -321,7 +321,7 @@ public sealed class BootTimerViewModel : ObservableObject, ILoadOnFirstVisit
         if (r.SignInUtc is null || r.ReadyUtc is null)
             WindowsLine = "QuameRa opened too long after sign-in to time the desktop settling. " + WindowsLine;
 
-        var recent = _state.History.TakeLast(10).ToList();
+        var recent = _state.History.TakeLast(CoreBoot.HistoryKept).ToList();
         double highest = Math.Max(1, recent.Select(b => b.TotalSeconds).DefaultIfEmpty(1).Max());
         foreach (var b in recent)
         {

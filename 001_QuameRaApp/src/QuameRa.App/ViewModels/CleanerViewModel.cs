@@ -455,11 +455,11 @@ public sealed class CleanerViewModel : ObservableObject
         }
 
         var toClean = selected.Where(t => t.Run.Analyzed).ToList();
-        var toTotal = toClean.Sum(t => t.Run.Bytes);
+        var bytesToClean = toClean.Sum(t => t.Run.Bytes);
 
         if (Settings.Current.ConfirmBeforeCleaning &&
             !Dialogs.Confirm(
-                $"This permanently deletes {ByteSize.Format(toTotal)} of files from {toClean.Count} selected item(s). Continue?", null))
+                $"This permanently deletes {ByteSize.Format(bytesToClean)} of files from {toClean.Count} selected item(s). Continue?", null))
             return;
 
         IsBusy = true;

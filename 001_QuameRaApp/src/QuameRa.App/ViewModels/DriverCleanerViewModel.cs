@@ -488,7 +488,7 @@ public sealed partial class DriverCleanerViewModel : ObservableObject, ILoadOnFi
                 + " keys saved to your Microsoft account online.",
                 null, ["Close", "Microsoft Account Keys", "Open BitLocker Settings"], 2, 0);
             if (answer == 1) {
-                Shell.OpenUrl("https://aka.ms/myrecoverykey");
+                Shell.OpenUrl(BitLockerTools.AccountKeysUrl);
             }
             else if (answer == 2) {
                 OpenBitLockerPage();
@@ -497,7 +497,7 @@ public sealed partial class DriverCleanerViewModel : ObservableObject, ILoadOnFi
         }
 
         var text = string.Join("\n\n", keys.Select(k =>
-            "Key ID: " + k.Item1.Trim('{', '}') + "\nRecovery key: " + k.Item2));
+            "Key ID: " + k.Id.Trim('{', '}') + "\nRecovery key: " + k.Password));
         while (true) {
             var choice = Dialogs.Choose(MessageKind.Info, "BitLocker Recovery Key",
                 $"Drive {BitLockerTools.WindowsDrive}\n\n{text}\n\nWrite it down, or save it to a USB drive. If Windows asks for it at start-up, "
@@ -513,7 +513,7 @@ public sealed partial class DriverCleanerViewModel : ObservableObject, ILoadOnFi
                     }
                     break;
                 default:
-                    if (SaveRecoveryKey(keys[0].Item1, text)) {
+                    if (SaveRecoveryKey(keys[0].Id, text)) {
                         return;
                     }
                     break;
@@ -577,19 +577,19 @@ public sealed partial class DriverCleanerViewModel : ObservableObject, ILoadOnFi
                       + "Restart Windows to finish. If you're changing the " + (IsAudio ? "sound card" : "graphics card")
                       + ", shut down instead and swap it now.\n\n"
                       + $"After Windows starts, install the newest driver: Get the Latest {VendorName} Driver on this page opens {VendorName}'s download page.";
-        var restart = Dialogs.Choose(MessageKind.Question, "Finish Cleaning", message, null, ["Later", "Shut Down", "Restart"], 2, 0);
-        if (restart == 0) {
+        var choice = Dialogs.Choose(MessageKind.Question, "Finish Cleaning", message, null, ["Later", "Shut Down", "Restart"], 2, 0);
+        if (choice == 0) {
             if (IsSafeMode && !DriverTools.ClearSafeMode()) {
                 ShowNormalStartSteps();
             }
             return;
         }
-        if (!DriverTools.Restart(restart == 1, false)) {
+        if (!DriverTools.Restart(choice == 1, false)) {
             if (IsSafeMode) {
                 ShowNormalStartSteps();
             }
             else {
-                Dialogs.Error("Windows didn't " + (restart == 1 ? "shut down" : "restart") + ". Use the Start menu instead.");
+                Dialogs.Error("Windows didn't " + (choice == 1 ? "shut down" : "restart") + ". Use the Start menu instead.");
             }
         }
     }

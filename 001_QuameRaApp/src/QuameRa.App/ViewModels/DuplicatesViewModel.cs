@@ -434,7 +434,7 @@ public sealed class DuplicatesViewModel : ObservableObject, ILoadOnFirstVisit
 
     void KeepOriginal()
     {
-        var ticked = 0; var sets = 0;
+        var ticked = 0; var setCount = 0;
         Bulk(() =>
         {
             foreach (var group in Groups.Concat(SimilarGroups))
@@ -442,23 +442,23 @@ public sealed class DuplicatesViewModel : ObservableObject, ILoadOnFirstVisit
                 var all = group.Files.Where(f => f.CanTick).ToList();
 
                 // A similar group is not one set: only its files with the same SHA-256 are copies of each other
-                List<List<DuplicateFileItem>> sets2 = group.IsSimilar
+                List<List<DuplicateFileItem>> sets = group.IsSimilar
                     ? [.. all.GroupBy(f => f.FullHash).Where(h => h.Key is not null && h.Count() > 1).Select(h => h.ToList())]
                     : all.Count > 1 ? [all] : [];
 
                 foreach (var file in group.Files) file.IsChecked = false;
-                foreach (var files in sets2)
+                foreach (var files in sets)
                 {
                     // Keep the likely original of each set
                     var keep = DuplicateFinder.SuggestKeep(files.Select(f => f.File).ToList());
                     foreach (var file in files.Where(f => f.File != keep)) { file.IsChecked = true; ticked++; }
-                    sets++;
+                    setCount++;
                 }
             }
         });
         Summary = ticked == 0
             ? "Nothing to tick: no set has two copies with the same SHA-256."
-            : $"Ticked {ticked:N0} {(ticked == 1 ? "copy" : "copies")} in {sets:N0} {(sets == 1 ? "set" : "sets")}, keeping the likely original in each: " +
+            : $"Ticked {ticked:N0} {(ticked == 1 ? "copy" : "copies")} in {setCount:N0} {(setCount == 1 ? "set" : "sets")}, keeping the likely original in each: " +
               $"the one without \"Copy\" or (1) in its name, outside Downloads, and the oldest. Nothing is removed until you click {RemoveLabel}.";
     }
 

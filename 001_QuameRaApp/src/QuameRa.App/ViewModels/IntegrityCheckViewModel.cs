@@ -41,8 +41,7 @@ public sealed class IntegrityCheckViewModel : ObservableObject, ILoadOnFirstVisi
 
         foreach (var card in new[] { ComponentStore, DiskHealthCard, FileSystem, History, Memory, SystemFiles })
         {
-            var checkCard = card;
-            checkCard.PropertyChanged += (_, e) => FollowCard(checkCard, e.PropertyName);
+            card.PropertyChanged += (_, e) => FollowCard(card, e.PropertyName);
         }
     }
 

@@ -30,10 +30,10 @@ public sealed class LargeFilesViewModel : ObservableObject
     {
         _root = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
 
-        foreach (var (label, whole) in new (string, long)[]
+        foreach (var (label, megabytes) in new (string, long)[]
         { ("50 MB", 50), ("100 MB", 100), ("500 MB", 500), ("1 GB", 1024) })
         {
-            MinSizes.Add(new(label, whole * 1024 * 1024, whole == 100,
+            MinSizes.Add(new(label, megabytes * 1024 * 1024, megabytes == 100,
                 v => { _minBytes = v; }));
         }
 
@@ -156,7 +156,7 @@ public sealed class LargeFilesViewModel : ObservableObject
             catch (OperationCanceledException) { Summary = "Search cancelled."; }
             finally { IsBusy = false; }
         }
-        finally { (task as IDisposable)?.Dispose(); }
+        finally { task.Dispose(); }
     }
 
     private async Task RemoveAsync(List<LargeFileItem> chosen)

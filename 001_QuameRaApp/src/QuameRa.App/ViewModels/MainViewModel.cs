@@ -325,7 +325,7 @@ public sealed class MainViewModel : ObservableObject
             if (Settings.Current.SidebarLocked == value)
                 return;
             Settings.Current.SidebarLocked = value;
-            if (value) Settings.Current.SidebarWidth = 310;
+            if (value) Settings.Current.SidebarWidth = Settings.DefaultSidebarWidth;
             Settings.Current.Save();
             OnPropertyChanged();
         }

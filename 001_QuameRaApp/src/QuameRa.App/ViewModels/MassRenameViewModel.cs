@@ -308,9 +308,8 @@ public sealed class MassRenameViewModel : ObservableObject
 
             var walked = await Task.Run(() => Read(root, deep, patterns, guarded, token), token);
             List<RenameFile> files = walked.files; bool hitLimit = walked.hitLimit;
-            Dictionary<string, HashSet<string>> existing = walked.existing;
 
-            _existing = existing;
+            _existing = walked.existing;
             Rows.Clear();
             foreach (RenameFile f in files) Rows.Add(new RenameRow(f) { Subfolder = Path.GetRelativePath(root, f.Folder) is var sub && sub != "." ? sub : "" });
             OnPropertyChanged(nameof(ShowSubfolder));

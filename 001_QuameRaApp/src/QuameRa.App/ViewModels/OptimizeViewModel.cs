@@ -89,9 +89,9 @@ public sealed class OptimizeViewModel : ObservableObject, ILoadOnFirstVisit
         var rows = Drives.Where(d => d.IsChecked && d.Drive.Action == OptimizeAction.Defragment).ToList();
         await RunAsync(rows, "Analyzing", async (row, pct, ct) =>
         {
-            int? f = await DriveOptimizer.AnalyzeAsync(row.Drive, pct, ct);
+            int? fragmented = await DriveOptimizer.AnalyzeAsync(row.Drive, pct, ct);
             // From ten per cent fragmented on, a defrag is recommended.
-            row.Status = f is { } v
+            row.Status = fragmented is { } v
                 ? $"{v}% Fragmented" + (v >= 10 ? ", Defragment Recommended" : "")
                 : "Analyzed";
             return null;

@@ -243,7 +243,7 @@ public sealed class PointInTimeRestoreViewModel : ObservableObject
             await RefreshAsync();
             Summary = Snapshots.Count > before
                 ? "Snapshot taken. Windows keeps it for up to " +
-                  $"{PointInTimeRestore.MinutesLabel(_settings?.RetentionMinutes ?? 4320).ToLowerInvariant()}, " +
+                  $"{PointInTimeRestore.MinutesLabel(_settings?.RetentionMinutes ?? PointInTimeRestore.DefaultRetentionMinutes).ToLowerInvariant()}, " +
                   "or less if space runs low."
                 : result == 0
                     ? "Windows ran its snapshot task but didn't add a new snapshot. It may " +

@@ -115,9 +115,9 @@ public sealed class ProgramsViewModel : ObservableObject, ILoadOnFirstVisit
 
                 if (!on)
                 {
-                    foreach (ProgramItem hidden in Programs)
+                    foreach (ProgramItem program in Programs)
                     {
-                        hidden.IsChecked = false;
+                        program.IsChecked = false;
                     }
                 }
             });

@@ -259,9 +259,9 @@ public sealed class SearchPlaces : ObservableObject
         foreach (var drive in DriveInfo.GetDrives().Where(d => d.DriveType == DriveType.Fixed && d.IsReady).OrderBy(d => d.Name))
         {
             double size  = drive.TotalSize;
-            double total = size <= 0 ? 0 : (size - drive.TotalFreeSpace) / size;
+            double used = size <= 0 ? 0 : (size - drive.TotalFreeSpace) / size;
             string label = string.IsNullOrWhiteSpace(drive.VolumeLabel) ? drive.Name : $"{drive.VolumeLabel} ({drive.Name.TrimEnd('\\')})";
-            yield return new SearchPlace(drive.Name, label, $"{Core.Util.ByteSize.Format(drive.AvailableFreeSpace)} free of {Core.Util.ByteSize.Format(drive.TotalSize)}", total, true, true);
+            yield return new SearchPlace(drive.Name, label, $"{Core.Util.ByteSize.Format(drive.AvailableFreeSpace)} free of {Core.Util.ByteSize.Format(drive.TotalSize)}", used, true, true);
         }
     }
 

@@ -121,13 +121,13 @@ public sealed class ScheduledTaskItem : ObservableObject
         }
         catch (Exception ex) when (ScheduledTasksViewModel.IsSchedulerError(ex)) { }
         // Who published it comes off the program itself, where that can be read at all.
-        Program = ProgramPath.Length > 0 ? FileName(ProgramPath)
+        Program = ProgramPath.Length > 0 ? ReadProgramName(ProgramPath)
             : Command.Length > 0 ? Path.GetFileName(Command.Trim('"')) : "";
         if (Command.StartsWith("Windows component", StringComparison.Ordinal)) Program = "Windows component";
     }
 
     /// <summary>What the program calls itself: its file description, else its product name, else its file name.</summary>
-    private string FileName(string path)
+    private string ReadProgramName(string path)
     {
         try
         {

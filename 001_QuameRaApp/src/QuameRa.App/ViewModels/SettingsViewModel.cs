@@ -106,7 +106,7 @@ public sealed class SettingsViewModel : ObservableObject
         ThemeManager.Applied += () =>
         {
             if (!Accents.Select(a => a.Name).SequenceEqual(AccentNames)) BuildAccents();
-            foreach (var test in Accents) test.Refresh(CurrentAccent);
+            foreach (var accent in Accents) accent.Refresh(CurrentAccent);
             foreach (var palette in Palettes) palette.Refresh();
         };
     }
@@ -409,7 +409,7 @@ public sealed class SettingsViewModel : ObservableObject
     public string DonationPromptCaption => Supporter.IsSupporter
         ? "Thank you for being a Supporter! The reminder is off for you."
         : !Donation.CanOptOut
-        ? $"At startup, a short note mentions that you can support QuameRa on Ko-fi. It can be turned off after QuameRa has started {10} times ({Donation.LaunchesLeft} more to go)."
+        ? $"At startup, a short note mentions that you can support QuameRa on Ko-fi. It can be turned off after QuameRa has started {Donation.OptOutAfter} times ({Donation.LaunchesLeft} more to go)."
         : "At startup, a short note mentions that you can support QuameRa on Ko-fi. It's always optional.";
 
     public bool NotifyNewStartup
@@ -609,13 +609,13 @@ public sealed class SettingsViewModel : ObservableObject
         if (!Dialogs.Confirm("Turn off Clean When Windows Starts, the Recycle Bin menu entry and every scheduled cleaning, " +
                              "so nothing is left in Windows when you uninstall QuameRa?", "Remove Windows Changes")) return;
 
-        var done = UninstallCleanup.RemoveWindowsChanges();
+        var adminSchedulesKept = UninstallCleanup.RemoveWindowsChanges();
         foreach (var name in new[] { nameof(CleanOnStartup), nameof(RecycleBinMenu) }) OnPropertyChanged(name);
 
-        var message = done
+        var message = adminSchedulesKept
             ? "Done, except the scheduled cleanings set to run as administrator. Restart QuameRa as administrator and click Remove Windows Changes again to remove those too."
             : "Done. Nothing QuameRa set up is left in Windows. You can uninstall it from Settings > Apps > Installed Apps (open it now?).";
-        if (done) { Dialogs.Info(message, "Remove Windows Changes"); return; }
+        if (adminSchedulesKept) { Dialogs.Info(message, "Remove Windows Changes"); return; }
         if (!Dialogs.Confirm(message, "Open Installed Apps")) return;
         try { Shell.OpenUrl("ms-settings:appsfeatures"); }
         catch (System.ComponentModel.Win32Exception) { /* the message says the same in words */ }
@@ -712,7 +712,7 @@ public sealed class SettingsViewModel : ObservableObject
                 name == "" ? (scheme is null ? "Theme Accent" : $"Theme Accent ({scheme})")
                 : name == "Windows" ? "Windows Accent" : name,
                 OnAccentPicked));
-        foreach (var test in Accents) test.Refresh(CurrentAccent);
+        foreach (var accent in Accents) accent.Refresh(CurrentAccent);
     }
 
     private void OnAccentPicked(AccentChoice choice)

@@ -87,13 +87,13 @@ public sealed partial class WiperViewModel
         try
         {
             // Judged again right before: a drive plugged in or out since the list was read is never the one erased.
-            var now = await Task.Run(DriveWiper.ListDisks);
+            var disks = await Task.Run(DriveWiper.ListDisks);
             for (var i = 0; i < chosen.Count && !stopped; i++)
             {
                 var row = chosen[i];
                 var d = row.Disk;
                 var name = $"{d.Name} ({row.Size}, {d.KindName})";
-                var fresh = now.FirstOrDefault(x => x.Number == d.Number && x.Serial == d.Serial && x.Model == d.Model && x.Size == d.Size);
+                var fresh = disks.FirstOrDefault(x => x.Number == d.Number && x.Serial == d.Serial && x.Model == d.Model && x.Size == d.Size);
                 if (fresh is not { CanWipe: true })
                 {
                     failed = true;
@@ -108,7 +108,7 @@ public sealed partial class WiperViewModel
                 row.Status = "Wiping…";
                 Percent = 0;
                 var index = i;
-                var passes = new Progress<OverwriteProgress>(p =>
+                var progress = new Progress<OverwriteProgress>(p =>
                 {
                     Percent = p.Total > 0 ? 100.0 * p.Done / p.Total : 0;
                     WipeStep = $"{(p.Verifying ? "Reading back" : "Writing")} pass {p.Pass} of {p.Passes} ({p.PassName}): {ByteSize.Format(p.Done)} of {ByteSize.Format(p.Total)}";
@@ -116,7 +116,7 @@ public sealed partial class WiperViewModel
                 });
                 try
                 {
-                    var result = await DiskEraser.EraseAsync(d, Level, Method, Verify, format, passes,
+                    var result = await DiskEraser.EraseAsync(d, Level, Method, Verify, format, progress,
                         new Progress<string>(s => WipeStep = s), ct);
                     failed |= result.SetupError != null || result.Verified == false;
                     row.Status = result.Verified == false ? "Wiped, Read-Back Failed" : result.SetupError != null ? "Wiped, Not Set Up" : "Wiped";
