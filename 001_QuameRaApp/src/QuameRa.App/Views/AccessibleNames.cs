@@ -73,7 +73,7 @@ public static class AccessibleNames
         {
             NameInCell(c, cell);
 
-            ((FrameworkElement)c).DataContextChanged += (_, _) => c.Dispatcher.BeginInvoke(new Action(() =>
+            c.DataContextChanged += (_, _) => c.Dispatcher.BeginInvoke(new Action(() =>
                 NameInCell(c, cell)), System.Windows.Threading.DispatcherPriority.Loaded);
             return;
         }
@@ -98,7 +98,7 @@ public static class AccessibleNames
             return;
         }
 
-        if (c is TextBox && ((FrameworkElement)c).Tag is string tag && IsReadable(tag))
+        if (c is TextBox && c.Tag is string tag && IsReadable(tag))
             AutomationProperties.SetName(c, tag);
     }
 

@@ -3,7 +3,7 @@ using QuameRa.App.ViewModels;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using WpfMouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
+using System.Windows.Input;
 
 namespace QuameRa.App.Views
 {
@@ -20,7 +20,7 @@ namespace QuameRa.App.Views
                 vm.Highlighted = dg.SelectedItems.OfType<LargeFileItem>().ToList();
         }
 
-        private void Grid_PreviewMouseRightButtonDown(object sender, WpfMouseButtonEventArgs e)
+        private void Grid_PreviewMouseRightButtonDown(object sender, MouseButtonEventArgs e)
         {
             GridRightClick.SelectRowUnderMouse(e);
         }
