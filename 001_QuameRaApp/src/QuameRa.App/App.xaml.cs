@@ -64,13 +64,13 @@ public partial class App : Application
 
         // The `/schedule:<id>` switch of a scheduled task: forwarded to the running copy when
         // there is one, otherwise run here.
-        if (startArgs.FirstOrDefault(a => a.StartsWith("/schedule:", StringComparison.OrdinalIgnoreCase))
-            is { } onTheDays)
+        if (startArgs.FirstOrDefault(a => a.StartsWith(ScheduledCleaning.Arg, StringComparison.OrdinalIgnoreCase))
+            is { } scheduleArg)
         {
             try
             {
-                if (SingleInstance.IsRunning) SingleInstance.SendToFirst([onTheDays]);
-                else ScheduledCleaning.Run(onTheDays["/schedule:".Length..]);
+                if (SingleInstance.IsRunning) SingleInstance.SendToFirst([scheduleArg]);
+                else ScheduledCleaning.Run(scheduleArg[ScheduledCleaning.Arg.Length..]);
             }
             finally { Shutdown(); }
             return;
@@ -133,7 +133,7 @@ public partial class App : Application
         {
             // A scheduled clean handed over by another copy must not pop the window up;
             // everything else brings the app forward.
-            if (!a.All(x => x.StartsWith("/schedule:", StringComparison.OrdinalIgnoreCase)))
+            if (!a.All(x => x.StartsWith(ScheduledCleaning.Arg, StringComparison.OrdinalIgnoreCase)))
                 _tray.Restore();
             window.HandleArgs(a);
         });

@@ -29,7 +29,7 @@ public static partial class BootProbe
                     long disk = GetProcessIoCounters(handle, out var io) ? (long)(io.ReadTransferCount + io.WriteTransferCount) : 0;
                     // Process times count in 100-nanosecond ticks.
                     yield return new ProcessInfo(process.Id, process.SessionId, path, DateTime.FromFileTimeUtc(created),
-                                                 (kernel + user) / 10_000, disk);
+                                                 (kernel + user) / TimeSpan.TicksPerMillisecond, disk);
                 }
                 finally
                 {

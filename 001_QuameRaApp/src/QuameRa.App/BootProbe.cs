@@ -44,20 +44,20 @@ public static partial class BootProbe
                 finally { WTSFreeMemory(buf); }
         }
         catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException) { }
-        var explorer = Process.GetCurrentProcess().SessionId;
-        return Processes().Where(p => p.SessionId == explorer && Path.GetFileName(p.Path).Equals("explorer.exe", StringComparison.OrdinalIgnoreCase))
+        var sessionId = Process.GetCurrentProcess().SessionId;
+        return Processes().Where(p => p.SessionId == sessionId && Path.GetFileName(p.Path).Equals("explorer.exe", StringComparison.OrdinalIgnoreCase))
                           .Select(p => (DateTime?)p.StartUtc).Min();
     }
 
     // Share of processor time that wasn't idle since the previous call; null on the first call.
     public static double? ProcessorBusy()
     {
-        if (!GetSystemTimes(out var i, out var k, out var u)) return null;
-        var total = k + u;                                    // Kernel time includes Idle
-        var dIdle = i - _lastIdle;
+        if (!GetSystemTimes(out var idle, out var kernel, out var user)) return null;
+        var total = kernel + user;                            // Kernel time includes Idle
+        var dIdle = idle - _lastIdle;
         var dTotal = total - _lastTotal;
         var first = _lastTotal == 0;
-        _lastIdle = i; _lastTotal = total;
+        _lastIdle = idle; _lastTotal = total;
         return !first && dTotal > 0 ? Math.Clamp(1 - (double)dIdle / dTotal, 0, 1) : null;
     }
 

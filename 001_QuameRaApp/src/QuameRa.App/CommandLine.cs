@@ -177,13 +177,13 @@ public static class Cli
             .Where(l => l.Key is not null).Select(l => l.Key!);
         string? backup = ProgramInventory.BackupBeforeUninstall(target, own);
         DateTime started = DateTime.Now;
-        Process? previous = quiet ? ProgramInventory.StartQuietUninstall(target) : ProgramInventory.StartUninstall(target);
+        Process? uninstaller = quiet ? ProgramInventory.StartQuietUninstall(target) : ProgramInventory.StartUninstall(target);
         try
         {
-            if (previous is null) return Fail(BadArgs, $"'{target.Name}' has no uninstaller.");
+            if (uninstaller is null) return Fail(BadArgs, $"'{target.Name}' has no uninstaller.");
             Output.Line($"Waiting for the '{target.Name}' uninstaller...");
-            previous.WaitForExit();
-            int? exit = TryExitCode(previous);
+            uninstaller.WaitForExit();
+            int? exit = TryExitCode(uninstaller);
 
             DateTime give_up_at = DateTime.Now.AddMinutes(30);
             int idle = 0;
@@ -200,7 +200,7 @@ public static class Cli
             Output.Line(summary); ActivityLog.Write("Programs", summary);
             return Ok;
         }
-        finally { previous?.Dispose(); }
+        finally { uninstaller?.Dispose(); }
     }
 
     private static int? TryExitCode(Process p)

@@ -113,10 +113,10 @@ public partial class MainWindow : Window
     {
         try
         {
-            double seen = (DateTime.Now - Process.GetCurrentProcess().StartTime).TotalSeconds;
-            if (seen >= 5)
+            double seconds = (DateTime.Now - Process.GetCurrentProcess().StartTime).TotalSeconds;
+            if (seconds >= 5)
                 ActivityLog.Write("Start",
-                    $"The window took {seen.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture)} seconds to appear.");
+                    $"The window took {seconds.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture)} seconds to appear.");
         }
         catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception or NotSupportedException) { }
     }
@@ -140,9 +140,9 @@ public partial class MainWindow : Window
         var s = Settings.Current;
         bool adjustable = !s.SidebarCollapsed && !s.SidebarLocked && s.SidebarAdjustable;
         double width = s.SidebarCollapsed ? CollapsedSidebarWidth
-            : adjustable ? s.SidebarWidth : 310;
-        SidebarColumn.MinWidth = adjustable ? 240 : 0;
-        SidebarColumn.MaxWidth = adjustable ? 480 : double.PositiveInfinity;
+            : adjustable ? s.SidebarWidth : Settings.DefaultSidebarWidth;
+        SidebarColumn.MinWidth = adjustable ? Settings.MinSidebarWidth : 0;
+        SidebarColumn.MaxWidth = adjustable ? Settings.MaxSidebarWidth : double.PositiveInfinity;
         SidebarColumn.Width = new GridLength(width);
         SidebarEdge.Visibility = adjustable ? Visibility.Visible : Visibility.Collapsed;
     }
@@ -150,7 +150,7 @@ public partial class MainWindow : Window
     private void SidebarEdge_DragCompleted(object sender, DragCompletedEventArgs e)
     {
         Settings.Current.SidebarWidth = (int)Math.Round(
-            Math.Clamp(SidebarColumn.ActualWidth, 240, 480));
+            Math.Clamp(SidebarColumn.ActualWidth, Settings.MinSidebarWidth, Settings.MaxSidebarWidth));
         Settings.Current.Save();
     }
 
@@ -333,9 +333,9 @@ public partial class MainWindow : Window
                 _vm.Navigate(a[7..]);
             else if (a.Equals("/autoclean", StringComparison.OrdinalIgnoreCase))
                 Task.Run(AutoClean.Run);
-            else if (a.StartsWith("/schedule:", StringComparison.OrdinalIgnoreCase))
+            else if (a.StartsWith(ScheduledCleaning.Arg, StringComparison.OrdinalIgnoreCase))
             {
-                string id = a[10..];
+                string id = a[ScheduledCleaning.Arg.Length..];
                 Task.Run(() => ScheduledCleaning.Run(id));
             }
     }

@@ -55,7 +55,7 @@ public partial class MessageWindow : Window
         Loaded += (_, _) =>
         {
             if (defaultButton >= 0 && defaultButton < Buttons.Children.Count)
-                ((Button)Buttons.Children[defaultButton]).Focus();
+                Buttons.Children[defaultButton].Focus();
         };
     }
 

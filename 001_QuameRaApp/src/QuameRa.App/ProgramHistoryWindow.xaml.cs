@@ -91,7 +91,7 @@ public partial class ProgramHistoryWindow : Window
     private void All_Click(object sender, RoutedEventArgs e)
     {
         bool on = AllBox.IsChecked == true;
-        foreach (ProgramHistoryRow r in _view.Cast<ProgramHistoryRow>()) r.IsChecked = on;
+        foreach (ProgramHistoryRow r in _view) r.IsChecked = on;
     }
 
     private void Restore_Click(object sender, RoutedEventArgs e)

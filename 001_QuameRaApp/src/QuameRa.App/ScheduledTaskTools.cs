@@ -49,12 +49,12 @@ public static partial class ScheduledTaskTools
         {
             foreach (var task in folder.GetTasks(1))
             {
-                all.Add(new ScheduledTaskItem((dynamic)task, path));
+                all.Add(new ScheduledTaskItem(task, path));
             }
 
             foreach (var sub in folder.GetFolders(0))
             {
-                Walk((dynamic)sub, all);
+                Walk(sub, all);
             }
         }
         catch (Exception e) when (ScheduledTasksViewModel.IsSchedulerError(e))

@@ -60,7 +60,7 @@ public static class SelfGuard
         try
         {
             var buffer = new StringBuilder(39);
-            for (uint i = 0; MsiEnumRelatedProducts("{B2BD887F-AF40-4BAB-BF5B-668111F792A1}", 0, i, buffer) == 0 && i < 16; i++)
+            for (uint i = 0; MsiEnumRelatedProducts(UninstallCleanup.UpgradeCode, 0, i, buffer) == 0 && i < 16; i++)
                 codes.Add(buffer.ToString());
         }
         catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException)

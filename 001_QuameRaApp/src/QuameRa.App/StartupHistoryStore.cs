@@ -124,10 +124,10 @@ public static class StartupHistoryStore
     {
         try
         {
-            var command = FileIcons.ProgramOf(item.Command); // the program the command launches
-            return command.EndsWith(".lnk", StringComparison.OrdinalIgnoreCase)
-                ? ShellLink.TargetOf(command)                 // a shortcut: use what it points to
-                : command;
+            var program = FileIcons.ProgramOf(item.Command); // the program the command launches
+            return program.EndsWith(".lnk", StringComparison.OrdinalIgnoreCase)
+                ? ShellLink.TargetOf(program)                 // a shortcut: use what it points to
+                : program;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or System.Runtime.InteropServices.COMException)
         {

@@ -67,7 +67,7 @@ public partial class StartupHistoryWindow : Window
     private void All_Click(object sender, RoutedEventArgs e)
     {
         bool on = AllBox.IsChecked == true;
-        foreach (StartupHistoryRow r in _view.Cast<StartupHistoryRow>()) r.IsChecked = on;
+        foreach (StartupHistoryRow r in _view) r.IsChecked = on;
     }
 
     private void Restore_Click(object sender, RoutedEventArgs e)

@@ -44,8 +44,7 @@ public partial class WhatsNewWindow : Window
     /// </summary>
     public static Window ShowFor(System.Collections.Generic.IReadOnlyList<ChangelogRelease> releases, Version? previous)
     {
-        var owner = Application.Current.MainWindow;
-        var window = new WhatsNewWindow(releases, previous) { Owner = owner };
+        var window = new WhatsNewWindow(releases, previous) { Owner = Application.Current.MainWindow };
         window.Show();
         return window;
     }

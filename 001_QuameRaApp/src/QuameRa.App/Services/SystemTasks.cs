@@ -634,7 +634,7 @@ public static class SystemTasks
                     cache?.SetValue(Flag, Picked, RegistryValueKind.DWord);
 
                 long before = FreeSpace();
-                int code = Tool(Sys(@"cleanmgr.exe"), $"/sagerun:{Run0617}", TimeSpan.FromHours(1), ct);
+                int code = Tool(Sys(@"cleanmgr.exe"), $"/sagerun:{SageRunNumber}", TimeSpan.FromHours(1), ct);
                 long freed = Math.Max(0, FreeSpace() - before);
 
                 return code == -1
@@ -649,7 +649,7 @@ public static class SystemTasks
         }
 
         /// <summary>The sageset number that matches <see cref="Flag"/>.</summary>
-        private const int Run0617 = 617;
+        private const int SageRunNumber = 617;
 
         private static void ClearFlags()
         {
