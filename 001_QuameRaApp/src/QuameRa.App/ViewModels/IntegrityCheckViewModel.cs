@@ -39,7 +39,7 @@ public sealed class IntegrityCheckViewModel : ObservableObject, ILoadOnFirstVisi
             () => Run(() => SystemFilesAsync(false)), () => !IsBusy);
         RepairSystemFilesCommand = new RelayCommand(RepairSystemFilesAsync, () => !IsBusy);
 
-        foreach (var card in new[] { ComponentStore, DiskHealthCard, FileSystem, History, Memory, SystemFiles })
+        foreach (var card in Cards)
         {
             card.PropertyChanged += (_, e) => FollowCard(card, e.PropertyName);
         }
@@ -97,6 +97,9 @@ public sealed class IntegrityCheckViewModel : ObservableObject, ILoadOnFirstVisi
         "Windows System Files",
         "Checks every protected Windows file against Windows' own record. Repair puts back a "
         + "clean copy of any that are damaged or changed. Your files and programs aren't touched.");
+
+    /// <summary>Every check's card.</summary>
+    private IntegrityCard[] Cards => [ComponentStore, DiskHealthCard, FileSystem, History, Memory, SystemFiles];
 
     public ObservableCollection<FileSystemRow> Drives { get; } = new();
     public ObservableCollection<DiskHealth> Disks { get; } = new();
@@ -172,7 +175,7 @@ public sealed class IntegrityCheckViewModel : ObservableObject, ILoadOnFirstVisi
         }
         catch (OperationCanceledException)
         {
-            foreach (var card in new[] { ComponentStore, DiskHealthCard, FileSystem, History, Memory, SystemFiles }.Where(c => c.IsRunning))
+            foreach (var card in Cards.Where(c => c.IsRunning))
                 card.Finish(IntegrityResult.NotRun, "Stopped before it finished.", "Tried");
             Status = "Stopped.";
         }
@@ -268,7 +271,7 @@ public sealed class IntegrityCheckViewModel : ObservableObject, ILoadOnFirstVisi
         await FileSystemAsync(false);
         await ComponentStoreAsync(false);
         await SystemFilesAsync(false);
-        var problems = new[] { ComponentStore, DiskHealthCard, FileSystem, History, Memory, SystemFiles }
+        var problems = Cards
             .Count(c => c.Result is IntegrityResult.ProblemsFound or IntegrityResult.RepairRecommended);
         Status = problems == 0 ? "Done. No problems found." : $"Done. {problems} {(problems == 1 ? "check found something" : "checks found something")} worth a look.";
     });
