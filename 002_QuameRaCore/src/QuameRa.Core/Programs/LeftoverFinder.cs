@@ -29,8 +29,7 @@ public static class LeftoverFinder
         if (!string.IsNullOrWhiteSpace(installLocation))
         {
             string location = Environment.ExpandEnvironmentVariables(installLocation.Trim().Trim('"'));
-            if (Path.IsPathFullyQualified(location) && places.AppFolders.Where(a => !string.IsNullOrWhiteSpace(a.Root))
-                .Any(a => IsInside(Full(location), Full(a.Root))))
+            if (Path.IsPathFullyQualified(location) && places.AppFolders.Any(a => IsInside(Full(location), Full(a.Root))))
             {
                 Offer(location, "Install folder");
             }
@@ -142,7 +141,7 @@ public static class LeftoverFinder
 
     /// <summary>
     /// The places with the other programs' folders expanded and made full, keeping only those that are fully qualified, at least two
-    /// levels deep, and neither a search or protected root nor holding one.
+    /// levels deep, and neither a search or protected root nor holding one; application-data roots left empty are dropped.
     /// </summary>
     private static LeftoverPlaces Sanitize(LeftoverPlaces places)
     {
@@ -154,7 +153,7 @@ public static class LeftoverFinder
         List<string> others = [.. places.OtherPrograms.Select(o => Environment.ExpandEnvironmentVariables(o ?? "").Trim().Trim('"'))
             .Where(o => o.Length > 0 && Path.IsPathFullyQualified(o)).Select(Full)
             .Where(o => PathSafety.Depth(o) >= 2 && !roots.Any(r => string.Equals(r, o, StringComparison.OrdinalIgnoreCase) || IsInside(r, o)))];
-        return places with { OtherPrograms = others };
+        return places with { OtherPrograms = others, AppFolders = [.. places.AppFolders.Where(a => !string.IsNullOrWhiteSpace(a.Root))] };
     }
 
     /// <summary>Whether the path is one of the folders or inside one of them.</summary>
